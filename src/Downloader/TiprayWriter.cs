@@ -1,0 +1,122 @@
+using MelvoZa.DTO;
+using MelvoZa.Encryption;
+using MelvoZa.Package.Log;
+using System;
+using System.IO;
+
+namespace MelvoZa.Transport.Downloader
+{
+    /// <summary>
+    /// 传芯掌印的写入实现
+    /// </summary>
+    public class TiprayWriter : WriterBase
+    {
+        public override bool WriteData(Stream inputStream, Stream outputStream, string fileName, string contentType, DownloadDocInfo downloadDocInfo, EncryptedEngine encryptedEngine)
+        {
+            int dfileId = -1;
+            // Encrypted output adds a 512 byte header to each buffer, so the output buffers are
+            // made larger.
+            if (downloadDocInfo.isNeedEncryped && encryptedEngine.EncryptInfo != null)
+            {
+                HeaderSize = 512;
+            }
+
+            long start, end;
+            SetStreamRange(inputStream, outputStream, fileName, contentType, out start, out end);
+            // IsSecFile reads from the stream, so the start position is saved and restored
+            // afterwards.
+            long start2 = inputStream.Position;
+            var obj = encryptedEngine.CreateInstance();
+
+            if (downloadDocInfo.isNeedEncryped)
+            {
+                var tipResult = obj.IsSecFile(inputStream).Result;
+                if (tipResult.code == Package.Server.Const.SUCCESS && bool.Parse(tipResult.data.ToString()))
+                {
+                    // The file handle is carried in message. A negative handle means the check
+                    // failed, so the engine is released and the write is aborted.
+                    dfileId = Convert.ToInt32(tipResult.message);
+                    if (dfileId < 0)
+                    {
+                        obj.Release(dfileId);
+                        LogManager.Info($"Tipray_Api_C_DllCeBuf:{dfileId}");
+                        return false;
+                    }
+                }
+            }
+            inputStream.Position = start2;
+            int readLenth = 0;
+            if (Downloader.ZipStatus != null)
+            {
+                Downloader.ZipStatus.CurrentFileSize = inputStream.Length;
+            }
+            // Stops at the end of the file or the end of the range, whichever comes first.
+            while (inputStream.Position < inputStream.Length && inputStream.Position < (end + 1))
+            {
+                if (IsConnected())
+                {
+                    // The block is never longer than the bytes left in the range.
+                    int blockLength = (int)Math.Min(end + 1 - inputStream.Position, DownloaderConfig.GetPushBlockLength(inputStream.Length, start, end));
+                    if (downloadDocInfo.isNeedEncryped)
+                    {
+                        int length = blockLength;
+                        byte[] fileBuffer = new byte[length];
+                        byte[] encryptBuffer = new byte[length + HeaderSize];
+                        // The absolute offset of the block is passed to the encryptor.
+                        int tempreadLenth = (int)inputStream.Position;
+                        readLenth = inputStream.Read(fileBuffer, 0, length);
+
+                        var encryptResult = obj.Encrypt(encryptBuffer, length + HeaderSize, fileBuffer, readLenth, tempreadLenth, dfileId).Result;
+                        if (encryptResult.code == Package.Server.Const.SUCCESS)
+                        {
+                            // The encryptor reports how many bytes it produced, and only those are
+                            // written.
+                            outputStream.Write(encryptBuffer, 0, Convert.ToInt32(encryptResult.message));
+                        }
+                        else
+                        {
+                            LogManager.Error("WriteData", "BufferHandler>>>>>response.code:" + encryptResult.code, null);
+                            obj.Release(dfileId);
+                            return false;
+                        }
+                    }
+                    else
+                    {
+                        long position = inputStream.Position;
+                        byte[] mFileBuffer = new byte[blockLength];
+                        readLenth = inputStream.Read(mFileBuffer, 0, blockLength);
+                        outputStream.Write(mFileBuffer, 0, readLenth);
+                    }
+                    if (IsConnected())
+                    {
+                        // Flushing after each block sends data out as it is produced, but only
+                        // while the client is still connected.
+                        outputStream.Flush();
+                    }
+                    if (Downloader.ZipStatus != null)
+                    {
+                        Downloader.ZipStatus.CurrentPosition = inputStream.Position;
+                        Downloader.ZipStatus.ZipedSize += readLenth;
+                    }
+                }
+                else
+                {
+                    break;
+                }
+            }
+            // The engine handle is always released once the loop ends, even after a disconnect. A
+            // failed release is only logged.
+            if (downloadDocInfo.isNeedEncryped)
+            {
+                var result = obj.Release(dfileId);
+                if (result.Result.code != Package.Server.Const.SUCCESS)
+                {
+                    LogManager.Error("WriteData", "Release>>>>>response.code:" + result.Result.code, null);
+                }
+            }
+            // Success means the whole file was read. A disconnect, or a range that ends before the
+            // end of the file, returns false.
+            return inputStream.Position >= inputStream.Length;
+        }
+    }
+}
