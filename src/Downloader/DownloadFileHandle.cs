@@ -1,5 +1,4 @@
 using MelvoZa.Downloader.Model;
-using MelvoZa.DTO;
 using MelvoZa.Transport.Downloader;
 using MelvoZa.Transport.Preview;
 using Microsoft.AspNetCore.Http;

@@ -1,12 +1,9 @@
 using MelvoZa.Downloader.Model;
-using MelvoZa.DTO;
 using MelvoZa.Package.Cache;
 using MelvoZa.Package.Log;
 using MelvoZa.Server.Core;
 using MelvoZa.Server.Core.Model;
-using MelvoZa.Server.Core.Service;
 using MelvoZa.Transport.Preview;
-using MelvoZa.Watermark;
 using System.Threading.Tasks;
 
 namespace MelvoZa.Transport.Downloader

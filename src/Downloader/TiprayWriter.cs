@@ -1,4 +1,4 @@
-using MelvoZa.DTO;
+using MelvoZa.Downloader.Model;
 using MelvoZa.Encryption;
 using MelvoZa.Package.Log;
 using System;

@@ -1,4 +1,3 @@
-using MelvoZa.Api.Pojo;
 using MelvoZa.Common;
 using MelvoZa.Document;
 using MelvoZa.FDFS;
@@ -8,10 +7,7 @@ using MelvoZa.Package.Log;
 using MelvoZa.Region;
 using MelvoZa.RuleStorageService;
 using MelvoZa.Server.Core;
-using MelvoZa.Server.Core.Bussiness;
-using MelvoZa.Transport.Core;
 using MelvoZa.Transport.ExternalAccess;
-using MelvoZa.Transport.Helper;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;
 using System;
@@ -92,7 +88,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (this.SourceFileVerId==0)
             {
                 LogManager.Info($"差异更新，sourceFileVerId参数未传", $"目标verId={this.UploadData.FileVerId}");
-                throw new Exception(((int)ExternalAccessCode.FileVerNotExists).ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.FileVerNotExists).ToString());
             }
             var nResult = ExtUtils.Instance.EDoc2Api.GetFileVerById(SourceFileVerId, out IEDoc2FileVer sourceVer);
             if (nResult!=0)
@@ -103,7 +99,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (sourceVer==null)
             {
                 LogManager.Info($"差异更新,取到的源文件版本为null,sourceFileVerId={SourceFileVerId}");
-                throw new Exception(((int)ExternalAccessCode.FileVerNotExists).ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.FileVerNotExists).ToString());
             }
             this.SourceFileVer = sourceVer;
         }
@@ -150,7 +146,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             RuleStorageResult fileStorageRuleResult = new RuleStorageResult
             {
                 RegionId = this.UploadData.RegionId,
-                RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Update : RegionTypes.Local,
+                RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Primary : RegionTypes.Secondary,
                 RegionUrl = this.UploadData.RegionUrl,
                 StorageId = fileStorageInfo.StorageId,
                 StoragePlatform = fileStorageInfo.StoragePlatform
@@ -178,7 +174,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 }
             }
             var mergeFile = string.Empty;
-            if (this.UploadData.StoragePlatform == StoragePlatform.Local)
+            if (this.UploadData.StoragePlatform == StoragePlatform.LOCAL)
             {
                 mergeFile = this.UploadData.StoragePath;
                 DirectoryInfo mergeFileDir = new DirectoryInfo(mergeFile);
@@ -215,7 +211,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 throw new Exception(((int)DocumentReturnValue.FileMd5NotEquals).ToString());
             }
             //存储方式为本地存储，已通过文件路径在本地创建文件，不需要下面的uploadfile和createfile了
-            if (this.UploadData.StoragePlatform == StoragePlatform.Local)
+            if (this.UploadData.StoragePlatform == StoragePlatform.LOCAL)
             {
                 this.Close();
                 return;
@@ -224,7 +220,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             RuleStorageResult targetFileStorageRuleResult = new RuleStorageResult
             {
                 RegionId = this.UploadData.RegionId,
-                RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Update : RegionTypes.Local,
+                RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Primary : RegionTypes.Secondary,
                 RegionUrl = this.UploadData.RegionUrl,
                 StorageId = this.UploadData.StorageId,
                 StoragePlatform = this.UploadData.StoragePlatform

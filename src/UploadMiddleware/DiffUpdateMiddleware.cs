@@ -5,8 +5,6 @@ using MelvoZa.FileAgent;
 using MelvoZa.Package.Cache;
 using MelvoZa.Package.Log;
 using MelvoZa.RuleStorageService;
-using MelvoZa.Transport.Core;
-using MelvoZa.Transport.Helper;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;

@@ -1,7 +1,6 @@
 using MelvoZa.Common;
 using MelvoZa.Package.Log;
-using MelvoZa.Server.Core.ExtUtils;
-using MelvoZa.Watermark;
+using static MelvoZa.Server.Core.ExtUtils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebUtilities;
@@ -11,7 +10,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using MelvoZa.Server.Services;
 using System.Text;
 
 namespace MelvoZa.Transport.UploadMiddleware

@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Web;
 using MelvoZa.Common.HttpRequest;
 using MelvoZa.Document;
-using MelvoZa.File;
 using MelvoZa.Package.Log;
 using MelvoZa.Region;
 using MelvoZa.Server.Common;

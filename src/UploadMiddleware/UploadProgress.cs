@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using MelvoZa.Package.Cache;
+using MelvoZa.Server.Core;
 using Newtonsoft.Json;
 
 namespace MelvoZa.Transport.UploadMiddleware

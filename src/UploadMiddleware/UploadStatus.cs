@@ -1,5 +1,4 @@
 using System.Web;
-using MelvoZa.File;
 
 namespace MelvoZa.Transport.UploadMiddleware
 {

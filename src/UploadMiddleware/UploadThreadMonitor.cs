@@ -1,6 +1,7 @@
 using MelvoZa.Common;
 using MelvoZa.FileAgent;
 using MelvoZa.Package.Cache;
+using CacheDependency = MelvoZa.Package.Cache.CacheDependency;
 using MelvoZa.Package.Log;
 using MelvoZa.Region;
 using MelvoZa.Server.Core;
@@ -274,7 +275,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             RuleStorageService.RuleStorageResult ruleResult = new RuleStorageService.RuleStorageResult
             {
                 RegionId = UploadData.RegionId,
-                RegionType = UploadData.RegionId == 1 ? Region.RegionTypes.Primary : Region.RegionTypes.Second,
+                RegionType = UploadData.RegionId == 1 ? Region.RegionTypes.Primary : Region.RegionTypes.Secondary,
                 RegionUrl = UploadData.RegionUrl,
                 StorageId = UploadData.StorageId,
                 StoragePlatform = UploadData.StoragePlatform
