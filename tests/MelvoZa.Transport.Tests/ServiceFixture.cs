@@ -29,7 +29,7 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// </summary>
     public Dictionary<int, (int FileId, string Name, byte[] Content)> Stored { get; } = new()
     {
-        [901] = (90, "a.txt", Bytes(300_000, 1)),
+        [901] = (90, "a b.txt", Bytes(300_000, 1)),
         [902] = (91, "b.bin", Bytes(70_000, 2)),
         [911] = (92, "s.txt", Bytes(200_000, 3)),
         [912] = (92, "s.txt", Bytes(200_000, 3)[..150_000].Concat(Bytes(60_000, 4)).ToArray()),
@@ -119,7 +119,17 @@ public sealed class ServiceFixture : IAsyncLifetime
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
-    public async Task<JObject> GetJson(string url) => JObject.Parse(await Client.GetStringAsync(url));
+    public async Task<JToken> GetJson(string url) => JToken.Parse(await Client.GetStringAsync(url));
+
+    /// <summary>
+    /// Reads the JSON at the url until it is done, for at most ten seconds.
+    /// </summary>
+    public async Task<JToken> Poll(string url, Func<JToken, bool> done)
+    {
+        JToken reply = null;
+        for (int i = 0; i < 200 && !done(reply = await GetJson(url)); i++) await Task.Delay(50);
+        return reply;
+    }
 }
 
 [CollectionDefinition("service")]
