@@ -55,8 +55,6 @@ namespace MelvoZa.Transport.Downloader
             NotWatermark = downloadInfo.NotWatermark;
             Notfile = downloadInfo.Notfile;
             ZipGuid = downloadInfo.TaskId;
-            Token = string.Empty;
-            UserHostAddress = string.Empty;
         }
 
         public string RegionHash { get; set; }
