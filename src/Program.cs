@@ -54,5 +54,3 @@ static System.Threading.Tasks.Task WriteJson(HttpContext context, object value)
     context.Response.ContentType = "application/json";
     return context.Response.WriteAsync(JsonConvert.SerializeObject(value));
 }
-
-public partial class Program { }
