@@ -115,8 +115,7 @@ namespace MainServer
                 File_VerId = version.FileVerId,
                 File_Size = version.FileSize,
                 File_VerName = version.FileName,
-                File_VerExtName = Path.GetExtension(version.FileName ?? string.Empty),
-                File_VerNum = Versions.Where(v => v.FileId == version.FileId).ToList().IndexOf(version) + 1
+                File_VerExtName = Path.GetExtension(version.FileName ?? string.Empty)
             };
         }
 

@@ -16,7 +16,6 @@ namespace MelvoZa.FileAgent
         public FAInput(int fileVerId, FileStorageType fileStorageType, RuleStorageResult ruleStorageResult, string storagePath)
         {
             FileVerId = fileVerId;
-            RuleStorageResult = ruleStorageResult;
             StorageInfo = new EDoc2FileStorageInfo { FileVerId = fileVerId, FileStorageType = fileStorageType, StoragePath = storagePath };
         }
 
@@ -24,14 +23,10 @@ namespace MelvoZa.FileAgent
         {
             FileVerId = storageInfo.FileVerId;
             StorageInfo = storageInfo;
-            FileVer = fileVer;
-            RuleStorageResult = ruleStorageResult;
         }
 
         public int FileVerId { get; }
         public EDoc2FileStorageInfo StorageInfo { get; }
-        public IEDoc2FileVer FileVer { get; }
-        public RuleStorageResult RuleStorageResult { get; }
     }
 
     public class FAWriteFileInput : FAInput
@@ -154,7 +149,7 @@ namespace MelvoZa.FileAgent
                 await source.CopyToAsync(output);
             }
             await output.FlushAsync();
-            return new FileAgentResult { IsSuccess = true, RealFileInfo = new RealFileInfo { FileSize = output.Length } };
+            return new FileAgentResult { IsSuccess = true };
         }
 
         public async Task<FileAgentResult> WriteFileAsync(string token, int regionId, FAWriteFileInput input, Stream source)
@@ -162,7 +157,7 @@ namespace MelvoZa.FileAgent
             using (var target = OpenWriteLocalFile(input.StorageInfo.StoragePath))
             {
                 await source.CopyToAsync(target);
-                return new FileAgentResult { IsSuccess = true, RealFileInfo = new RealFileInfo { FileSize = target.Length } };
+                return new FileAgentResult { IsSuccess = true };
             }
         }
     }
