@@ -91,13 +91,17 @@ public class DownloadTests(ServiceFixture f)
                 new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code }));
             Assert.Equal(Content, await response.Content.ReadAsByteArrayAsync());
         }
-        await Task.Delay(500);
+        const string sent = "SendDownloadMessage fileId=90 address= code=PUB1";
+        for (int i = 0; i < 100 && !Messages().Contains(sent); i++) await Task.Delay(50);
+        await Task.Delay(300);
 
-        lock (f.Records)
-        {
-            Assert.Contains("SendDownloadMessage fileId=90 address= code=PUB1", f.Records.Messages);
-            Assert.DoesNotContain(f.Records.Messages, m => m.EndsWith("PUB2"));
-        }
+        Assert.Contains(sent, Messages());
+        Assert.DoesNotContain(Messages(), m => m.EndsWith("PUB2"));
+    }
+
+    private List<string> Messages()
+    {
+        lock (f.Records) return f.Records.Messages.ToList();
     }
 
     [Fact]
