@@ -46,7 +46,7 @@ namespace MelvoZa.Transport.Downloader
         {
             var totalLength = stream.Length;
             pStart = 0;
-            pEnd = totalLength - 1;
+            pEnd = totalLength + HeaderSize - 1;
             // Advertised length includes the encryption header, so a 1000-byte file with a
             // 4096-byte Dse header reports 5096.
             var length = totalLength + HeaderSize;
@@ -65,8 +65,8 @@ namespace MelvoZa.Transport.Downloader
                 {
                     HttpContext.Current.Response.StatusCode = 206;
                     var requestRange = HttpContext.Current.Request.Headers["Range"].ToString().Replace("bytes=", "");
-                    // Forms handled: "500" (start only), "500-" (open end), "-500" (sets pEnd,
-                    // leaving pStart 0), "0-499". A value that fails to parse leaves the default
+                    // Forms handled: "500" (start only), "500-" (open end), "-500" (the last 500
+                    // bytes), "0-499". A value that fails to parse leaves the default
                     // already held.
                     if (requestRange.IndexOf("-") < 0)
                     {
@@ -78,7 +78,8 @@ namespace MelvoZa.Transport.Downloader
                     }
                     else if (requestRange.IndexOf("-") == 0)
                     {
-                        long.TryParse(requestRange.Replace("-", ""), out pEnd);
+                        long.TryParse(requestRange.Replace("-", ""), out pStart);
+                        pStart = length - pStart;
                     }
                     else if (requestRange.IndexOf("-") > 0)
                     {

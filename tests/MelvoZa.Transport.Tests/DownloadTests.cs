@@ -38,7 +38,7 @@ public class DownloadTests(ServiceFixture f)
 
     [Theory]
     [InlineData("500", 500, 299_999)]
-    [InlineData("-500", 0, 500)]
+    [InlineData("-500", 299_500, 299_999)]
     [InlineData("10-19", 10, 19)]
     [InlineData("x-", 0, 299_999)]
     public async Task RangeFormsGiveTheirBytes(string range, int start, int end)
@@ -116,6 +116,7 @@ public class DownloadTests(ServiceFixture f)
                 byte[] body = await Body(url);
                 Assert.StartsWith(engine + " stand-in header", Encoding.ASCII.GetString(body, 0, 40));
                 Assert.Equal(body[5000..6000], await Body(url, "5000-5999"));
+                Assert.Equal(body[5000..], await Body(url, "5000-"));
                 byte[] plain = body[headerSize..].Select((b, p) => (byte)(b ^ (byte)(p * 31 + headerSize))).ToArray();
                 Assert.Equal(Content, plain);
             }
