@@ -147,6 +147,10 @@ namespace MelvoZa.Transport.Preview
             }
         }
         /// <summary>
+        /// Key of the DES strings that carry the token and the ids: the setting DESKey.
+        /// </summary>
+        private static string DesKey { get { return PageHelper.GetConfigurationSettingsValue("DESKey", string.Empty); } }
+        /// <summary>
         /// 当前登录用户
         /// </summary>
         public string Token
@@ -171,7 +175,7 @@ namespace MelvoZa.Transport.Preview
                             return token;
                         }
                         else
-                            return ConvertUtils.DecryptDES(token, "CHANGE_ME_DESKEY");
+                            return ConvertUtils.DecryptDES(token, DesKey);
                     }
                 }
                 return ExtUtils.CurrentUserToken;
@@ -192,7 +196,7 @@ namespace MelvoZa.Transport.Preview
                     {
                         string[] paras = convPara.Split(',');
                         if (paras.Length >= 3 && !int.TryParse(paras[0], out fileId))
-                            int.TryParse(ConvertUtils.DecryptDES(paras[0], "CHANGE_ME_DESKEY"), out fileId);
+                            int.TryParse(ConvertUtils.DecryptDES(paras[0], DesKey), out fileId);
                     }
                 }
                 if (fileId == 0)
@@ -225,7 +229,7 @@ namespace MelvoZa.Transport.Preview
                     {
                         string[] paras = convPara.Split(',');
                         if (paras.Length >= 3 && !int.TryParse(paras[1], out fileVerId))
-                            int.TryParse(ConvertUtils.DecryptDES(paras[1], "CHANGE_ME_DESKEY"), out fileVerId);
+                            int.TryParse(ConvertUtils.DecryptDES(paras[1], DesKey), out fileVerId);
                     }
                 }
                 if (fileVerId == 0)
@@ -256,7 +260,7 @@ namespace MelvoZa.Transport.Preview
                 {
                     string[] paras = convPara.Split(',');
                     if (paras.Length >= 4 && !int.TryParse(paras[3], out fileVeID))
-                        int.TryParse(ConvertUtils.DecryptDES(paras[3], "CHANGE_ME_DESKEY"), out fileVeID);
+                        int.TryParse(ConvertUtils.DecryptDES(paras[3], DesKey), out fileVeID);
                 }
                 return fileVeID;
             }
@@ -334,7 +338,7 @@ namespace MelvoZa.Transport.Preview
                         for (int i = 0; i < filevers.Count; i++)
                         {
                             var s = filevers[i];
-                            firstIEDoc2FileVer = filevers[0];
+                            firstIEDoc2FileVer = s;
                             if (s.File_SubVerNum > 0 && s.File_VerNum > 0) break;
                         }
                         if (EDoc2File.FileCurVerId > 0)
