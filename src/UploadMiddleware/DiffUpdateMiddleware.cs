@@ -38,7 +38,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 await _next(context);
                 return;
             }
-            UploadProgress uploadProgress = null;
+            UploadProgress uploadProgress = new UploadProgress();
             DiffUpdateHandler postedFile = null;
             try
             {

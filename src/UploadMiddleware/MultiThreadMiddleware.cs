@@ -37,7 +37,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 return;
             }
 
-            UploadProgress progress = null;
+            UploadProgress progress = new UploadProgress();
             UploadThreadMonitor monitor = null;
             
             try

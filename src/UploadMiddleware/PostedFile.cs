@@ -127,6 +127,9 @@ namespace MelvoZa.Transport.UploadMiddleware
                 LogManager.Info($"UploadData is null");
                 throw new Exception(4304.ToString());
             }
+            if (!IsInStorageRoot(UploadData.StoragePath)) {
+                throw new Exception(4304.ToString());
+            }
             if (UploadData.FileSize != this.Length)
             {
                 LogManager.Info($"上传时，check传入的大小和第二步的大小不一致,UploadData.FileSize:{UploadData.FileSize},Length:{Length},VerID:{UploadData.FileVerId}");

@@ -46,7 +46,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             }
 
             PostedFile postedFile = null;
-            UploadProgress uploadProgress = null;
+            UploadProgress uploadProgress = new UploadProgress();
             try
             {
                 var formAccumulator = new KeyValueAccumulator();

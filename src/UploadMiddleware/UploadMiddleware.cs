@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
@@ -270,7 +271,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             param.Add("fileMd5", md5);
             var result =
                 ApiRequest.Post(ExtUtils.PrimaryUrl, ControllerName, param, true);
-            if (result.Dict.TryGetValue("isSecondPass", out var isPass))
+            if (result.Dict != null && result.Dict.TryGetValue("isSecondPass", out var isPass))
             {
                 flag = Convert.ToBoolean(isPass);
             }
@@ -297,6 +298,15 @@ namespace MelvoZa.Transport.UploadMiddleware
             }
         }
 
+        /// <summary>
+        /// 存储路径须在存储目录（设置 StorageRoot）之内
+        /// </summary>
+        internal static bool IsInStorageRoot(string storagePath)
+        {
+            string root = Path.GetFullPath(PageHelper.GetConfigurationSettingsValue("StorageRoot", "store")) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(Path.Combine(root, storagePath ?? string.Empty)).StartsWith(root);
+        }
+
         internal IEDoc2File GetFileById(int fileId)
         {
             IEDoc2File file = null;
@@ -306,7 +316,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             param.Add("fun", "GetFileById");
             param.Add("fileId", fileId.ToString());
             var result = ApiRequest.Post(ExtUtils.PrimaryUrl, ControllerName, param, true);
-            if (result.Dict.TryGetValue("file", out var ret_result))
+            if (result.Dict != null && result.Dict.TryGetValue("file", out var ret_result))
             {
                 file = JsonConvert.DeserializeObject<IEDoc2File>(ret_result.ToString());
             }

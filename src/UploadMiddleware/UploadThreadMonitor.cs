@@ -133,7 +133,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             {
                 chunkSize = long.Parse((string)formAccumulator.GetResults()["chunkSize"]);
             }
-            int chunks = (int)Math.Ceiling((decimal)pSize / (decimal)chunkSize);
+            int chunks = chunkSize > 0 ? (int)Math.Ceiling((decimal)pSize / (decimal)chunkSize) : 1;
 
             //块位移大小
             long blockSize = 0;
@@ -231,6 +231,10 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (UploadData == null)
             {
                 LogManager.Info($"UploadData is null");
+                throw new Exception(4304.ToString());
+            }
+            if (!PostedFileBase.IsInStorageRoot(UploadData.StoragePath))
+            {
                 throw new Exception(4304.ToString());
             }
             //多线程上传时，check传入的大小和第二步的大小不一致,两步都是当前Multithread
@@ -450,7 +454,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             args.Add("fileMd5", md5); //文件md5
             args.Add("abort", "true"); //是否中断调用
             var result = MelvoZa.Common.HttpRequest.ApiRequest.Post(ExtUtils.PrimaryUrl, ControllerName, args);
-            if ((result.Dict as Dictionary<string, object>).TryGetValue("isSecondPass", out var issp))
+            if ((result.Dict as Dictionary<string, object>)?.TryGetValue("isSecondPass", out var issp) == true)
             {
                 IsHot = Convert.ToBoolean(issp);
             }

@@ -23,8 +23,10 @@ public class DiffUpdateTests(ServiceFixture f)
         return (content, File.ReadAllBytes(diff));
     }
 
-    private Task<JObject> Post(string key, int fileVerId, byte[] content, byte[] diff, string fileMd5 = null, string chunkMd5 = null, int sourceFileVerId = 921) =>
-        f.Post("/diffupdate", diff, ("uploadId", key), ("regionHash", f.RegionHash(key, 93, fileVerId, content.Length)), ("fileName", "d.txt"),
+    private static string[] TempFiles(string key) => Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "wwwroot", "external", "DiffUpdate"), key + "_*");
+
+    private Task<JObject> Post(string key, int fileVerId, byte[] content, byte[] diff, string fileMd5 = null, string chunkMd5 = null, int sourceFileVerId = 921, string storagePath = null) =>
+        f.Post("/diffupdate", diff, ("uploadId", key), ("regionHash", f.RegionHash(key, 93, fileVerId, content.Length, storagePath: storagePath)), ("fileName", "d.txt"),
             ("size", content.Length), ("fileMd5", fileMd5 ?? Md5(content)), ("chunkMd5", chunkMd5 ?? Md5(diff)), ("sourceFileVerId", sourceFileVerId));
 
     [Fact]
@@ -37,6 +39,7 @@ public class DiffUpdateTests(ServiceFixture f)
         Assert.Equal("End", (string)reply["Status"]);
         Assert.Equal(content, File.ReadAllBytes(f.StorePath(301)));
         Assert.Equal(Md5(content), f.Records.Versions.Single(v => v.FileVerId == 301).FileMd5);
+        Assert.Empty(TempFiles("diffupdate"));
     }
 
     [Fact]
@@ -46,7 +49,13 @@ public class DiffUpdateTests(ServiceFixture f)
 
         Assert.Equal(3203, (int)(await Post("diffmd5", 302, content, diff, fileMd5: Md5(new byte[1])))["ErrorCode"]);
         Assert.False(File.Exists(f.StorePath(302)));
+        Assert.Empty(TempFiles("diffmd5"));
         Assert.Equal(4318, (int)(await Post("diffsource", 303, content, diff, sourceFileVerId: 0))["ErrorCode"]);
         Assert.Equal(1333, (int)(await Post("diffchunk", 304, content, diff, chunkMd5: Md5(new byte[1])))["ErrorCode"]);
+        string outside = Path.Combine(f.Root, "outside", "305.bin");
+        Assert.Equal(4304, (int)(await Post("diffoutside", 305, content, diff, storagePath: outside))["ErrorCode"]);
+        Assert.False(File.Exists(outside));
+        Assert.Equal("Begin", (string)(await f.PostWithoutFile("/diffupdate"))["Status"]);
+        Assert.Equal("Error", (string)(await f.PostWithoutFile("/diffupdate", boundary: false))["Status"]);
     }
 }

@@ -31,6 +31,16 @@ public class MultiThreadUploadTests(ServiceFixture f)
     }
 
     [Fact]
+    public async Task AnEmptyFileIsStoredInOneRequest()
+    {
+        var reply = await f.Post("/multiupload", new byte[0], ("uploadId", "multiempty"), ("regionHash", f.RegionHash("multiempty", 3, 205, 0)),
+            ("fileName", "empty.txt"), ("size", 0));
+
+        Assert.Equal("End", (string)reply["Status"]);
+        Assert.Equal(0, new FileInfo(f.StorePath(205)).Length);
+    }
+
+    [Fact]
     public async Task AKnownMd5IsAnInstantUpload()
     {
         byte[] content = f.Stored[902].Content;
@@ -53,5 +63,12 @@ public class MultiThreadUploadTests(ServiceFixture f)
         await Chunk("lastsize", 204, small, 100_000, 0);
         var reply = await Chunk("lastsize", 204, small, 100_000, 1, part: Bytes(60_000, 23));
         Assert.Equal(("Error", 650), ((string)reply["Status"], (int)reply["ErrorCode"]));
+
+        string outside = Path.Combine(f.Root, "outside", "206.bin");
+        var outsideStorage = await f.Post("/multiupload", small, ("uploadId", "multioutside"), ("regionHash", f.RegionHash("multioutside", 3, 206, small.Length, storagePath: outside)),
+            ("fileName", "a.bin"), ("size", small.Length));
+        Assert.Equal(4304, (int)outsideStorage["ErrorCode"]);
+        Assert.False(File.Exists(outside));
+        Assert.Equal("Begin", (string)(await f.PostWithoutFile("/multiupload"))["Status"]);
     }
 }

@@ -60,6 +60,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         Service = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
             .UseSetting("PrimaryUrl", Main.Urls.First())
             .UseSetting("TempPath", TempPath)
+            .UseSetting("StorageRoot", Path.Combine(Root, "store"))
             .UseSetting("CFSecondPass", "true"));
         Client = Service.CreateClient();
     }
@@ -98,10 +99,10 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// <summary>
     /// An upload's regionHash: key|base64 of the RegionHashInfo JSON.
     /// </summary>
-    public string RegionHash(string key, int fileId, int fileVerId, long size, string fileName = null) =>
+    public string RegionHash(string key, int fileId, int fileVerId, long size, string fileName = null, string storagePath = null) =>
         key + "|" + Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new
         {
-            FileId = fileId, FileVerId = fileVerId, FileSize = size, StoragePath = StorePath(fileVerId),
+            FileId = fileId, FileVerId = fileVerId, FileSize = size, StoragePath = storagePath ?? StorePath(fileVerId),
             StoragePlatform = "LOCAL", RegionId = 1, StorageId = 1, FileName = fileName
         })));
 
@@ -117,6 +118,16 @@ public sealed class ServiceFixture : IAsyncLifetime
         form.Add(part, "file", "blob");
         var response = await Client.PostAsync(route, form);
         return JObject.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>
+    /// Posts a multipart body that holds only a form field, or a multipart type without a boundary.
+    /// </summary>
+    public async Task<JObject> PostWithoutFile(string route, bool boundary = true)
+    {
+        HttpContent content = new MultipartFormDataContent { { new StringContent("nofile"), "uploadId" } };
+        if (!boundary) content.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
+        return JObject.Parse(await (await Client.PostAsync(route, content)).Content.ReadAsStringAsync());
     }
 
     public async Task<JToken> GetJson(string url) => JToken.Parse(await Client.GetStringAsync(url));

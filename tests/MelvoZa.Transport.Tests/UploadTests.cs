@@ -74,6 +74,15 @@ public class UploadTests(ServiceFixture f)
         var early = await Chunk("early", 106, content, 250_000, 2);
         Assert.Equal(4310, (int)early["ErrorCode"]);
         Assert.False(File.Exists(f.StorePath(106)));
+
+        string outside = Path.Combine(f.Root, "outside", "107.bin");
+        var outsideStorage = await f.Post("/upload", content, ("uploadId", "outside"), ("regionHash", f.RegionHash("outside", 1, 107, content.Length, storagePath: outside)),
+            ("fileName", "a.bin"), ("size", content.Length));
+        Assert.Equal(4304, (int)outsideStorage["ErrorCode"]);
+        Assert.False(File.Exists(outside));
+
+        Assert.Equal("Begin", (string)(await f.PostWithoutFile("/upload"))["Status"]);
+        Assert.Equal("Error", (string)(await f.PostWithoutFile("/upload", boundary: false))["Status"]);
     }
 
     [Fact]
