@@ -238,9 +238,8 @@ namespace MelvoZa.Transport.Downloader
                 }
                 else
                 {
-                    // Asks the server to delete its entry. The result code is ignored here, so on
-                    // failure downLoadCheckResult stays null while Success is still returned.
-                    GetDownloadCheckInfo(hash, true, out downLoadCheckResult);
+                    // Asks the server to delete its entry and gives its result code.
+                    return GetDownloadCheckInfo(hash, true, out downLoadCheckResult);
                 }
             }
             return (int)Result.Success;

@@ -37,8 +37,7 @@ namespace MelvoZa.Transport.Downloader
         /// <returns></returns>
         public static string GetDownloadFileName(string fileName)
         {
-            // With no User-Agent header the method returns an empty string, not the file name.
-            string get_user_agent = HttpContext.Current.Request.Headers["User-Agent"];
+            string get_user_agent = HttpContext.Current.Request.Headers["User-Agent"].ToString();
             string downName = string.Empty;
             if (get_user_agent != null)
             {

@@ -50,13 +50,15 @@ namespace MelvoZa.Transport.Downloader
             {
                 Downloader.ZipStatus.CurrentFileSize = inputStream.Length;
             }
-            // Stops at the end of the file or the end of the range, whichever comes first.
-            while (inputStream.Position < inputStream.Length && inputStream.Position < (end + 1))
+            // Stops at the end of the file or the end of the range, whichever comes first. A range
+            // that ends inside the header still encrypts the first byte, which brings the header.
+            long lastByte = Math.Max(end, 0);
+            while (inputStream.Position < inputStream.Length && inputStream.Position < (lastByte + 1))
             {
                 if (IsConnected())
                 {
                     // The block is never longer than the bytes left in the range.
-                    int blockLength = (int)Math.Min(end + 1 - inputStream.Position, DownloaderConfig.GetPushBlockLength(inputStream.Length, start, end));
+                    int blockLength = (int)Math.Min(lastByte + 1 - inputStream.Position, DownloaderConfig.GetPushBlockLength(inputStream.Length, start, end));
                     if (downloadDocInfo.isNeedEncryped)
                     {
                         int length = blockLength;
@@ -70,8 +72,11 @@ namespace MelvoZa.Transport.Downloader
                         if (encryptResult.code == Package.Server.Const.SUCCESS)
                         {
                             // The encryptor reports how many bytes it produced, and only those are
-                            // written.
-                            outputStream.Write(encryptBuffer, 0, Convert.ToInt32(encryptResult.message));
+                            // written; the header that comes with the first block is cut to the
+                            // range's HeaderStart and HeaderEnd.
+                            int headerSkip = tempreadLenth == 0 ? HeaderStart : 0;
+                            int produced = end < 0 ? HeaderEnd : Convert.ToInt32(encryptResult.message);
+                            outputStream.Write(encryptBuffer, headerSkip, produced - headerSkip);
                         }
                         else
                         {

@@ -21,8 +21,12 @@ namespace MelvoZa.Transport.Downloader
         /// </summary>
         protected int HeaderSize;
         /// <summary>
+        /// The part of the header that the range asks for: from HeaderStart up to HeaderEnd.
+        /// </summary>
+        protected int HeaderStart, HeaderEnd;
+        /// <summary>
         /// Numeric header value returned by GetSecHeadBuff for VtExt; it is passed to each VtExt
-        /// block call and is only set when that engine's head is computed.
+        /// block call and is set when that engine's head is computed or read from the cache.
         /// </summary>
         private long header;
         public static EDoc2CacheManager EncryptionHeadCache = new EDoc2CacheManager("DownloadEncryptionHeadCache", true);
@@ -47,6 +51,8 @@ namespace MelvoZa.Transport.Downloader
             var totalLength = stream.Length;
             pStart = 0;
             pEnd = totalLength + HeaderSize - 1;
+            HeaderStart = 0;
+            HeaderEnd = HeaderSize;
             // Advertised length includes the encryption header, so a 1000-byte file with a
             // 4096-byte Dse header reports 5096.
             var length = totalLength + HeaderSize;
@@ -86,6 +92,7 @@ namespace MelvoZa.Transport.Downloader
                         long.TryParse(requestRange.Split('-')[0], out pStart);
                         long.TryParse(requestRange.Split('-')[1], out pEnd);
                     }
+                    pEnd = Math.Min(pEnd, totalLength + HeaderSize - 1);
                     // Once a Range header is present the length is pEnd - pStart + 1; for "0-499"
                     // that is 500.
                     length = pEnd - pStart + 1;
@@ -101,13 +108,15 @@ namespace MelvoZa.Transport.Downloader
                     HttpContext.Current.Response.Headers
                         .Add("Content-Range", cr);
                     // Converts client offsets to file offsets by removing the header. Example:
-                    // HeaderSize 4096, request "5000-" gives file start 904. A start of 0 stays 0
-                    // so the header is written first.
+                    // HeaderSize 4096, request "5000-" gives file start 904. A start inside the
+                    // header gives file start 0, behind the header's part of the range.
                     if (HeaderSize > 0)
                     {
+                        HeaderStart = (int)Math.Min(pStart, HeaderSize);
+                        HeaderEnd = (int)Math.Min(pEnd + 1, HeaderSize);
                         if (pStart > 0)
                         {
-                            pStart = pStart - HeaderSize;
+                            pStart = Math.Max(pStart - HeaderSize, 0);
                         }
                         pEnd = pEnd - HeaderSize;
                     }
@@ -168,6 +177,12 @@ namespace MelvoZa.Transport.Downloader
             {
                 this.Downloader.ZipStatus.CurrentFileSize = inputStream.Length;
             }
+            // The header's part of the range goes out before the file's bytes, so resumed ranges
+            // do not repeat it.
+            if (downloadDocInfo.isNeedEncryped && HeaderEnd > HeaderStart)
+            {
+                outputStream.Write(headBuff, HeaderStart, HeaderEnd - HeaderStart);
+            }
             // Stops at the file end or at end+1, whichever comes first, so a bounded range never
             // reads past its last byte.
             while (inputStream.Position < inputStream.Length && inputStream.Position < (end + 1))
@@ -187,16 +202,11 @@ namespace MelvoZa.Transport.Downloader
                 read = inputStream.Read(buffer, 0, count);
                 if (downloadDocInfo.isNeedEncryped)
                 {
-                    // The header goes out only with the block that starts at file offset 0, so
-                    // resumed ranges do not repeat it.
-                    if (readPosition == 0)
-                    {
-                        outputStream.Write(headBuff, 0, HeaderSize);
-                    }
-                    if(encryptEngineName=="Dse")
-                        BufferHandlerDSE(buffer, read, readPosition, headBuff, encryInstance);
-                    if (encryptEngineName == "VtExt")
-                        BufferHandlerVTEXT(header, readPosition, buffer, read, encryInstance);
+                    // A block that the engine fails to encrypt is not sent.
+                    if(encryptEngineName=="Dse" && !BufferHandlerDSE(buffer, read, readPosition, headBuff, encryInstance))
+                        return false;
+                    if (encryptEngineName == "VtExt" && !BufferHandlerVTEXT(header, readPosition, buffer, read, encryInstance))
+                        return false;
                 }
 
                 outputStream.Write(buffer, 0, read);
@@ -218,6 +228,7 @@ namespace MelvoZa.Transport.Downloader
                     {
                         var regionHashKey = this.Downloader.RegionHash.Split("|")[0];
                         EncryptionHeadCache.Remove(regionHashKey);
+                        EncryptionHeadCache.Remove(regionHashKey + "_header");
                     }
                     catch (Exception exe)
                     {
@@ -273,31 +284,35 @@ namespace MelvoZa.Transport.Downloader
         /// <param name="position"></param>
         /// <param name="headBuff"></param>
         /// <param name="encryInstance"></param>
-        protected virtual void BufferHandlerDSE(byte[] buffer, int readCount, long position, byte[] headBuff, MelvoZa.Services.IEncryptedManagement encryInstance)
+        protected virtual bool BufferHandlerDSE(byte[] buffer, int readCount, long position, byte[] headBuff, MelvoZa.Services.IEncryptedManagement encryInstance)
         {
             var result = encryInstance.Encrypt(buffer, readCount, (int)position, headBuff).Result;
             if (result.code == 200)
             {
-                buffer = ((byte[])result.data);
+                Array.Copy((byte[])result.data, buffer, readCount);
+                return true;
             }
             else
             {
                 LogManager.Error("WriteData", "BufferHandler>>>>>response.code:" + result.code.ToString()
                     );
+                return false;
             }
         }
 
-        protected virtual void BufferHandlerVTEXT(long header, int readPosition, byte[] buffer, int read, MelvoZa.Services.IEncryptedManagement  encryInstance)
+        protected virtual bool BufferHandlerVTEXT(long header, int readPosition, byte[] buffer, int read, MelvoZa.Services.IEncryptedManagement  encryInstance)
         {
             var result = encryInstance.Encrypt(header, readPosition, buffer, read).Result;
             if (result.code == 200)
             {
-                buffer = ((byte[])result.data);
+                Array.Copy((byte[])result.data, buffer, read);
+                return true;
             }
             else
             {
                 LogManager.Error("WriteData", "BufferHandler>>>>>response.code:" + result.code.ToString()
                     );
+                return false;
             }
         }
 
@@ -349,16 +364,18 @@ namespace MelvoZa.Transport.Downloader
                     if (start > 0)
                     {
                         headBuff = EncryptionHeadCache[regionHashKey] as byte[];
+                        header = Convert.ToInt64(EncryptionHeadCache[regionHashKey + "_header"]);
                     }
               
                 }
 
                 // On a cache miss or empty entry the header is rebuilt. Only Dse reads it from the
-                // file; VtExt passes a zeroed buffer.
+                // start of the file; VtExt passes a zeroed buffer.
                 if (headBuff == null|| headBuff.Length == 0)
                 {
 
                     headBuff = new byte[HeaderSize];
+                    inputStream.Position = 0;
                     if(encryptEngineName=="Dse")
                         inputStream.Read(headBuff, 0, HeaderSize);
                     var result= encryInstance.GetSecHeadBuff(headBuff).Result;
@@ -373,6 +390,7 @@ namespace MelvoZa.Transport.Downloader
                             if (start == 0 && downloadDocInfo.FileSize > 1024 * 1024 * 5)
                             {
                                 EncryptionHeadCache[regionHashKey] = headBuff;
+                                EncryptionHeadCache[regionHashKey + "_header"] = header;
                             }
                     }
                 }

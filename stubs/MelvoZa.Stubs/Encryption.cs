@@ -1,7 +1,8 @@
 // Plain stand-in for the encryption products (MelvoZa.Encryption, MelvoZa.Services), which can't be had.
-// The setting EncryptEngine names the engine: none, Dse, VtExt or Tipray. Bytes are changed in place by a
-// reversible rule (each byte at file offset p is XORed with (p * 31 + header length) & 0xFF) behind a header that
-// starts with "<engine> stand-in header", so a download can be checked by hand.
+// The setting EncryptEngine names the engine: none, Dse, VtExt or Tipray. Dse and VtExt give the changed bytes
+// back as a new buffer, Tipray writes them into the caller's. The rule is reversible (each byte at file offset p
+// is XORed with (p * 31 + header length) & 0xFF), behind a header that starts with "<engine> stand-in header", so
+// a download can be checked by hand.
 using System;
 using System.IO;
 using System.Text;
@@ -97,14 +98,16 @@ namespace MelvoZa.Services
 
         public Task<EncryptedResult> Encrypt(byte[] buffer, int readCount, int position, byte[] headBuff)
         {
-            Transform(buffer, 0, readCount, position, headBuff.Length);
-            return Reply(buffer);
+            byte[] data = (byte[])buffer.Clone();
+            Transform(data, 0, readCount, position, headBuff.Length);
+            return Reply(data);
         }
 
         public Task<EncryptedResult> Encrypt(long header, int position, byte[] buffer, int readCount)
         {
-            Transform(buffer, 0, readCount, position, header);
-            return Reply(buffer);
+            byte[] data = (byte[])buffer.Clone();
+            Transform(data, 0, readCount, position, header);
+            return Reply(data);
         }
 
         public Task<EncryptedResult> IsSecFile(Stream stream)

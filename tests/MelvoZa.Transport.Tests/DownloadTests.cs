@@ -52,7 +52,7 @@ public class DownloadTests(ServiceFixture f)
     [Theory]
     [InlineData(Chrome, "a b.txt")]
     [InlineData("Mozilla/5.0 (X11; Linux x86_64; rv:120.0) Gecko/20100101 Firefox/120.0", "=?UTF-8?B?YSBiLnR4dA==?=")]
-    [InlineData(null, "")]
+    [InlineData(null, "a b.txt")]
     public async Task TheFileNameIsEncodedForTheBrowser(string agent, string name)
     {
         var response = await Get(Url, agent: agent);
@@ -78,7 +78,7 @@ public class DownloadTests(ServiceFixture f)
             Assert.Equal(Content, await Body("/download?regionHash=" + hash));
         }
         Assert.Equal(Content, await Body("/download?regionHash=once"));
-        Assert.Equal(1301, (int)(await f.GetJson("/download?regionHash=once"))["result"]);
+        Assert.Equal(404, (int)(await f.GetJson("/download?regionHash=once"))["result"]);
         Assert.NotEqual(0, (int)(await f.GetJson($"/download?regionHash={Hash("nope")}|k"))["result"]);
     }
 
@@ -117,6 +117,8 @@ public class DownloadTests(ServiceFixture f)
                 Assert.StartsWith(engine + " stand-in header", Encoding.ASCII.GetString(body, 0, 40));
                 Assert.Equal(body[5000..6000], await Body(url, "5000-5999"));
                 Assert.Equal(body[5000..], await Body(url, "5000-"));
+                Assert.Equal(body[100..], await Body(url, "100-"));
+                Assert.Equal(body[100..200], await Body(url, "100-199"));
                 byte[] plain = body[headerSize..].Select((b, p) => (byte)(b ^ (byte)(p * 31 + headerSize))).ToArray();
                 Assert.Equal(Content, plain);
             }
