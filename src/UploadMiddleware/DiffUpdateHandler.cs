@@ -26,6 +26,7 @@ namespace MelvoZa.Transport.UploadMiddleware
     {
         private int _sourceFileVerId;
         UploadProgress _uploadProgress;
+        string[] _tempFiles = new string[0];
         internal string RegionHash { get; set; }
         public int SourceFileVerId
         {
@@ -113,6 +114,17 @@ namespace MelvoZa.Transport.UploadMiddleware
             return value == null || value.IndexOfAny(new[] { '"', '`', '$', '\\' }) < 0;
         }
 
+        /// <summary>
+        /// The diff and the source's copy are only needed for the merge.
+        /// </summary>
+        internal void DeleteTempFiles()
+        {
+            foreach (var tempFile in _tempFiles)
+            {
+                if (File.Exists(tempFile)) File.Delete(tempFile);
+            }
+        }
+
         internal async Task ExecDiffUpdate(Stream inputStream)
         {
             var chunkMd5 = this.ChunkMd5;
@@ -134,150 +146,142 @@ namespace MelvoZa.Transport.UploadMiddleware
             var downloadFolder = $"{AppDomain.CurrentDomain.BaseDirectory}wwwroot{chPathChar}external{chPathChar}DiffUpdate{chPathChar}";
             var targetFile = $"{downloadFolder}{_uploadProgress.UploadId}_s{SourceFileVerId}_t{this.UploadData.FileVerId}";
             var sourceTempfile = $"{downloadFolder}{_uploadProgress.UploadId}_s{SourceFileVerId}";
+            _tempFiles = new[] { targetFile, sourceTempfile };
             if (File.Exists(targetFile)) File.Delete(targetFile);
 
-            try
+            using (var stream = fileAgent.OpenWriteLocalFile($"{targetFile}"))
             {
-                using (var stream = fileAgent.OpenWriteLocalFile($"{targetFile}"))
-                {
-                    inputStream.CopyTo(stream);
-                }
+                inputStream.CopyTo(stream);
+            }
 
-                //获取文件存储信息
-                int nResult;
-                nResult = ExtUtils.Instance.EDoc2Api.GetFileStorageInfo(string.Empty, SourceFileVerId, ExtUtils.CurrentRegion.RegionId,out EDoc2FileStorageInfo fileStorageInfo);
-                if (nResult !=(int)DocumentReturnValue.OK)
-                {
-                    throw new Exception(nResult.ToString());
-                }
-                RuleStorageResult fileStorageRuleResult = new RuleStorageResult
-                {
-                    RegionId = this.UploadData.RegionId,
-                    RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Primary : RegionTypes.Secondary,
-                    RegionUrl = this.UploadData.RegionUrl,
-                    StorageId = fileStorageInfo.StorageId,
-                    StoragePlatform = fileStorageInfo.StoragePlatform
-                };
+            //获取文件存储信息
+            int nResult;
+            nResult = ExtUtils.Instance.EDoc2Api.GetFileStorageInfo(string.Empty, SourceFileVerId, ExtUtils.CurrentRegion.RegionId,out EDoc2FileStorageInfo fileStorageInfo);
+            if (nResult !=(int)DocumentReturnValue.OK)
+            {
+                throw new Exception(nResult.ToString());
+            }
+            RuleStorageResult fileStorageRuleResult = new RuleStorageResult
+            {
+                RegionId = this.UploadData.RegionId,
+                RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Primary : RegionTypes.Secondary,
+                RegionUrl = this.UploadData.RegionUrl,
+                StorageId = fileStorageInfo.StorageId,
+                StoragePlatform = fileStorageInfo.StoragePlatform
+            };
 
-                if (File.Exists(sourceTempfile)) File.Delete(sourceTempfile);
+            if (File.Exists(sourceTempfile)) File.Delete(sourceTempfile);
 
-                var input = new FAInput(fileStorageInfo, SourceFileVer, fileStorageRuleResult);
-                using (var writeStorageFileStream = fileAgent.OpenWriteLocalFile($"{sourceTempfile}"))
+            var input = new FAInput(fileStorageInfo, SourceFileVer, fileStorageRuleResult);
+            using (var writeStorageFileStream = fileAgent.OpenWriteLocalFile($"{sourceTempfile}"))
+            {
+                var ret = await fileAgent.DownloadFileAsync(this.UploadToken, ExtUtils.CurrentRegion.RegionId, input, writeStorageFileStream);
+                if (ret.IsSuccess)
                 {
-                    var ret = await fileAgent.DownloadFileAsync(this.UploadToken, ExtUtils.CurrentRegion.RegionId, input, writeStorageFileStream);
-                    if (ret.IsSuccess)
+                    if (writeStorageFileStream.Length != fileStorageInfo.FileSize)
                     {
-                        if (writeStorageFileStream.Length != fileStorageInfo.FileSize)
-                        {
-                            LogManager.Error($"ExecDiffUpdate --> 差异更新，下载的源文件实体大小和源文件的业务大小不一致,sFileVerId:{SourceFileVerId},tFileVerId={UploadData.FileVerId}", $"fileStorageSize:{fileStorageInfo.FileSize},sourceStreamSize:{writeStorageFileStream.Length}");
-                            throw new Exception(((int)EDoc2ExternalAccessCode.GetFileStorageSizeError).ToString());
-                        }
-                    }
-                    else
-                    {
-                        LogManager.Error("ExecDiffUpdate", "差异更新，下载源文件失败", $"sFileVerId:{SourceFileVerId},tFileVerId={UploadData.FileVerId}");
+                        LogManager.Error($"ExecDiffUpdate --> 差异更新，下载的源文件实体大小和源文件的业务大小不一致,sFileVerId:{SourceFileVerId},tFileVerId={UploadData.FileVerId}", $"fileStorageSize:{fileStorageInfo.FileSize},sourceStreamSize:{writeStorageFileStream.Length}");
                         throw new Exception(((int)EDoc2ExternalAccessCode.GetFileStorageSizeError).ToString());
-                    }
-                }
-                var mergeFile = string.Empty;
-                if (this.UploadData.StoragePlatform == StoragePlatform.LOCAL)
-                {
-                    mergeFile = this.UploadData.StoragePath;
-                    DirectoryInfo mergeFileDir = new DirectoryInfo(mergeFile);
-                    if (!mergeFileDir.FullName.StartsWith("/edoc2Docs"))
-                    {
-                        mergeFile = mergeFileDir.FullName;
                     }
                 }
                 else
                 {
-                    mergeFile = $"{downloadFolder}{_uploadProgress.UploadId}_s{SourceFileVerId}_t{this.UploadData.FileVerId}_m";
-                    if (File.Exists(mergeFile)) File.Delete(mergeFile);
+                    LogManager.Error("ExecDiffUpdate", "差异更新，下载源文件失败", $"sFileVerId:{SourceFileVerId},tFileVerId={UploadData.FileVerId}");
+                    throw new Exception(((int)EDoc2ExternalAccessCode.GetFileStorageSizeError).ToString());
                 }
-                string mergeFileDirectory = Path.GetDirectoryName(mergeFile);
-                if (!Directory.Exists(mergeFileDirectory))
-                {
-                    Directory.CreateDirectory(mergeFileDirectory);
-                }
-                if (!IsSafeCommandArgument(sourceTempfile) || !IsSafeCommandArgument(targetFile) || !IsSafeCommandArgument(mergeFile))
-                {
-                    throw new Exception(719.ToString());
-                }
-                string cmdStr = $" -d -s \"{sourceTempfile}\" \"{targetFile}\" \"{mergeFile}\"";
-                ExtUtils.ExecCmdForLinux("xdelta3", cmdStr);
-                //xdelta3合并后不存在文件：失败
-                if (!File.Exists(mergeFile))
-                {
-                    throw new Exception(719.ToString());
-                }
-                //对+ 合并后的源文件 和 接收到的tfile文件md5验证失败：失败
-                if (CrypFile.GetFileMD5(mergeFile).ToLower()!=this.FileMd5.ToLower())
-                {
-                    File.Delete(mergeFile);
-                    throw new Exception(((int)DocumentReturnValue.FileMd5NotEquals).ToString());
-                }
-                //存储方式为本地存储，已通过文件路径在本地创建文件，不需要下面的uploadfile和createfile了
-                if (this.UploadData.StoragePlatform == StoragePlatform.LOCAL)
-                {
-                    this.Close();
-                    return;
-                }
-                //根据存储规则设置 计算存储目标
-                RuleStorageResult targetFileStorageRuleResult = new RuleStorageResult
-                {
-                    RegionId = this.UploadData.RegionId,
-                    RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Primary : RegionTypes.Secondary,
-                    RegionUrl = this.UploadData.RegionUrl,
-                    StorageId = this.UploadData.StorageId,
-                    StoragePlatform = this.UploadData.StoragePlatform
-                };
-                EDoc2FileStorageInfo fileStorageTargetInfo = new EDoc2FileStorageInfo();
-                fileStorageTargetInfo.StoragePath = UploadData.StoragePath;
-                fileStorageTargetInfo.FileEntityId = UploadData.FileEntityId;
-                fileStorageTargetInfo.FileMd5 = FileMd5;
-                fileStorageTargetInfo.FileName = FileName;
-                fileStorageTargetInfo.FileSize = UploadData.FileSize;
-                fileStorageTargetInfo.StoragePlatform = UploadData.StoragePlatform;
-                fileStorageTargetInfo.FileStorageType = FileStorageType.Diff;
-                fileStorageTargetInfo.FileVerId = UploadData.FileVerId;
-                fileStorageTargetInfo.StorageId = UploadData.StorageId;
-                fileStorageTargetInfo.RegionId = targetFileStorageRuleResult.RegionId;
-
-                var exName = Path.GetExtension(FileName);
-                IEDoc2FileVer _verInfo = new IEDoc2FileVer
-                {
-                    File_Id = UploadData.FileId,
-                    File_Size = UploadData.FileSize,
-                    File_VerId = UploadData.FileVerId,
-                    FilePhyStorageName = "",
-                    File_VerName = FileName,
-                    File_VerExtName = exName
-                };
-                //write合并后的ds文件
-                var fileStorageTargetInput = new FAWriteFileInput(fileStorageTargetInfo, _verInfo, targetFileStorageRuleResult)
-                {
-                    FileId = UploadData.FileId
-                };
-
-                using (var targetOutPutStream = new FileStream(mergeFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                {
-                    var ret2 =await fileAgent.WriteFileAsync(this.UploadToken, ExtUtils.CurrentRegion.RegionId, fileStorageTargetInput, targetOutPutStream);
-                    if (!ret2.IsSuccess)
-                    {
-                        LogManager.Error("增量更新，合并后的文件上传至存储失败", $"fileId:{UploadData.FileId},sVerId:{SourceFileVerId},tVerId:{UploadData.FileVerId},t_StorageId:{UploadData.StorageId},t_StoragePath:{UploadData.StoragePath}");
-                        throw new Exception(719.ToString());
-                    }
-                }
-                File.Delete(mergeFile);
-            
-                this.Close();
             }
-            finally
+            var mergeFile = string.Empty;
+            if (this.UploadData.StoragePlatform == StoragePlatform.LOCAL)
             {
-                // The diff and the source's copy are only needed for the merge.
-                if (File.Exists(targetFile)) File.Delete(targetFile);
-                if (File.Exists(sourceTempfile)) File.Delete(sourceTempfile);
+                mergeFile = this.UploadData.StoragePath;
+                DirectoryInfo mergeFileDir = new DirectoryInfo(mergeFile);
+                if (!mergeFileDir.FullName.StartsWith("/edoc2Docs"))
+                {
+                    mergeFile = mergeFileDir.FullName;
+                }
             }
+            else
+            {
+                mergeFile = $"{downloadFolder}{_uploadProgress.UploadId}_s{SourceFileVerId}_t{this.UploadData.FileVerId}_m";
+                if (File.Exists(mergeFile)) File.Delete(mergeFile);
+            }
+            string mergeFileDirectory = Path.GetDirectoryName(mergeFile);
+            if (!Directory.Exists(mergeFileDirectory))
+            {
+                Directory.CreateDirectory(mergeFileDirectory);
+            }
+            if (!IsSafeCommandArgument(sourceTempfile) || !IsSafeCommandArgument(targetFile) || !IsSafeCommandArgument(mergeFile))
+            {
+                throw new Exception(719.ToString());
+            }
+            string cmdStr = $" -d -s \"{sourceTempfile}\" \"{targetFile}\" \"{mergeFile}\"";
+            ExtUtils.ExecCmdForLinux("xdelta3", cmdStr);
+            //xdelta3合并后不存在文件：失败
+            if (!File.Exists(mergeFile))
+            {
+                throw new Exception(719.ToString());
+            }
+            //对+ 合并后的源文件 和 接收到的tfile文件md5验证失败：失败
+            if (CrypFile.GetFileMD5(mergeFile).ToLower()!=this.FileMd5.ToLower())
+            {
+                File.Delete(mergeFile);
+                throw new Exception(((int)DocumentReturnValue.FileMd5NotEquals).ToString());
+            }
+            //存储方式为本地存储，已通过文件路径在本地创建文件，不需要下面的uploadfile和createfile了
+            if (this.UploadData.StoragePlatform == StoragePlatform.LOCAL)
+            {
+                this.Close();
+                return;
+            }
+            //根据存储规则设置 计算存储目标
+            RuleStorageResult targetFileStorageRuleResult = new RuleStorageResult
+            {
+                RegionId = this.UploadData.RegionId,
+                RegionType = this.UploadData.RegionId == 1 ? RegionTypes.Primary : RegionTypes.Secondary,
+                RegionUrl = this.UploadData.RegionUrl,
+                StorageId = this.UploadData.StorageId,
+                StoragePlatform = this.UploadData.StoragePlatform
+            };
+            EDoc2FileStorageInfo fileStorageTargetInfo = new EDoc2FileStorageInfo();
+            fileStorageTargetInfo.StoragePath = UploadData.StoragePath;
+            fileStorageTargetInfo.FileEntityId = UploadData.FileEntityId;
+            fileStorageTargetInfo.FileMd5 = FileMd5;
+            fileStorageTargetInfo.FileName = FileName;
+            fileStorageTargetInfo.FileSize = UploadData.FileSize;
+            fileStorageTargetInfo.StoragePlatform = UploadData.StoragePlatform;
+            fileStorageTargetInfo.FileStorageType = FileStorageType.Diff;
+            fileStorageTargetInfo.FileVerId = UploadData.FileVerId;
+            fileStorageTargetInfo.StorageId = UploadData.StorageId;
+            fileStorageTargetInfo.RegionId = targetFileStorageRuleResult.RegionId;
+
+            var exName = Path.GetExtension(FileName);
+            IEDoc2FileVer _verInfo = new IEDoc2FileVer
+            {
+                File_Id = UploadData.FileId,
+                File_Size = UploadData.FileSize,
+                File_VerId = UploadData.FileVerId,
+                FilePhyStorageName = "",
+                File_VerName = FileName,
+                File_VerExtName = exName
+            };
+            //write合并后的ds文件
+            var fileStorageTargetInput = new FAWriteFileInput(fileStorageTargetInfo, _verInfo, targetFileStorageRuleResult)
+            {
+                FileId = UploadData.FileId
+            };
+
+            using (var targetOutPutStream = new FileStream(mergeFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                var ret2 =await fileAgent.WriteFileAsync(this.UploadToken, ExtUtils.CurrentRegion.RegionId, fileStorageTargetInput, targetOutPutStream);
+                if (!ret2.IsSuccess)
+                {
+                    LogManager.Error("增量更新，合并后的文件上传至存储失败", $"fileId:{UploadData.FileId},sVerId:{SourceFileVerId},tVerId:{UploadData.FileVerId},t_StorageId:{UploadData.StorageId},t_StoragePath:{UploadData.StoragePath}");
+                    throw new Exception(719.ToString());
+                }
+            }
+            File.Delete(mergeFile);
+            
+            this.Close();
         }
     }
 }

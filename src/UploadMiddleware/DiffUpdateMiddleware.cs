@@ -141,6 +141,10 @@ namespace MelvoZa.Transport.UploadMiddleware
                 await context.Response.WriteAsync(uploadProgress.ToString(), Encoding.UTF8);
                 LogManager.Error("DiffUpdateMiddleware", e.Message, e.ToString());
             }
+            finally
+            {
+                postedFile?.DeleteTempFiles();
+            }
         }
         private (int errorCode,string errorMessage) TranslateCreateFileErrorCode(string message)
         {
