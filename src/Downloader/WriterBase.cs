@@ -265,7 +265,7 @@ namespace MelvoZa.Transport.Downloader
             if (encryptedEngine.EncryptInfo.Name == "Dse")
             {
                 var result = encryptedEngine.CreateInstance().Encrypt(buffer, readCount, (int)position, headBuff).Result;
-                if (result.code == 200)
+                if (result.code == Package.Server.Const.SUCCESS)
                 {
                     buffer = ((byte[])result.data);
                 }
@@ -287,7 +287,7 @@ namespace MelvoZa.Transport.Downloader
         protected virtual bool BufferHandlerDSE(byte[] buffer, int readCount, long position, byte[] headBuff, MelvoZa.Services.IEncryptedManagement encryInstance)
         {
             var result = encryInstance.Encrypt(buffer, readCount, (int)position, headBuff).Result;
-            if (result.code == 200)
+            if (result.code == Package.Server.Const.SUCCESS)
             {
                 Array.Copy((byte[])result.data, buffer, readCount);
                 return true;
@@ -303,7 +303,7 @@ namespace MelvoZa.Transport.Downloader
         protected virtual bool BufferHandlerVTEXT(long header, int readPosition, byte[] buffer, int read, MelvoZa.Services.IEncryptedManagement  encryInstance)
         {
             var result = encryInstance.Encrypt(header, readPosition, buffer, read).Result;
-            if (result.code == 200)
+            if (result.code == Package.Server.Const.SUCCESS)
             {
                 Array.Copy((byte[])result.data, buffer, read);
                 return true;
@@ -329,7 +329,7 @@ namespace MelvoZa.Transport.Downloader
             {
 
                 var result = encryptedEngine.CreateInstance().Encrypt(header, readPosition, buffer, read).Result;
-                if (result.code == 200)
+                if (result.code == Package.Server.Const.SUCCESS)
                 {
                     buffer = ((byte[])result.data);
                 }
@@ -379,7 +379,7 @@ namespace MelvoZa.Transport.Downloader
                     if(encryptEngineName=="Dse")
                         inputStream.Read(headBuff, 0, HeaderSize);
                     var result= encryInstance.GetSecHeadBuff(headBuff).Result;
-                    if (result.code == 200)
+                    if (result.code == Package.Server.Const.SUCCESS)
                     {
                         headBuff = ((byte[])result.data);
 

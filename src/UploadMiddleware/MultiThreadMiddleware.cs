@@ -163,7 +163,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 {
                     string message = ex.Message;
                     if (message.Contains("No space left on device") || message.Contains("磁盘空间不足"))
-                        message = 923.ToString();
+                        message = ((int)MelvoZa.Common.Error.NoSpaceOnCacheDevice).ToString();
                     if (monitor != null)
                     {
                         monitor.UndoCreateFile();
@@ -216,7 +216,7 @@ namespace MelvoZa.Transport.UploadMiddleware
         {
             if (!int.TryParse(message, out int errCode))
             {
-                return (errCode: 4302, errMessage: message);
+                return (errCode: (int)MelvoZa.Common.Error.UploaderFailed, errMessage: message);
             }
             return (errCode, errMessage: string.Empty);
         }

@@ -8,6 +8,7 @@ using MelvoZa.Package.Log;
 using MelvoZa.Region;
 using MelvoZa.RuleStorageService;
 using MelvoZa.Server.Core;
+using MelvoZa.Transport.ExternalAccess;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;
 using System;
@@ -95,7 +96,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (string.IsNullOrEmpty(regionHash))
             {
                 LogManager.Info($"regionHash参数为空");
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             string[] regionHashs = regionHash.Split("|");
             RegionHashKey = regionHashs[0];
@@ -105,7 +106,7 @@ namespace MelvoZa.Transport.UploadMiddleware
 
             if (IsResume)
             {
-                if (o == null) throw new Exception(4304.ToString());
+                if (o == null) throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
                 UploadData = o as RegionHashInfo;
             }
             else
@@ -125,15 +126,15 @@ namespace MelvoZa.Transport.UploadMiddleware
 
             if (UploadData == null) {
                 LogManager.Info($"UploadData is null");
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             if (!IsInStorageRoot(UploadData.StoragePath)) {
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             if (UploadData.FileSize != this.Length)
             {
                 LogManager.Info($"上传时，check传入的大小和第二步的大小不一致,UploadData.FileSize:{UploadData.FileSize},Length:{Length},VerID:{UploadData.FileVerId}");
-                throw new Exception(4307.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.FileSizeErrorOfCheckStep).ToString());
             }
             if (Chunk > 0 && !IsResume) {
                 LogManager.Info($"PostFile --> Chunk>0 not resume fileId={UploadData.FileId},verId={UploadData.FileVerId},ChunkSize:{ChunkSize},第{Chunk}块,storagePath:{UploadData.StoragePath},storagePlatform:{UploadData.StoragePlatform},fileName:{FileName}");

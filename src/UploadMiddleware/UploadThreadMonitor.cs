@@ -5,6 +5,7 @@ using CacheDependency = MelvoZa.Package.Cache.CacheDependency;
 using MelvoZa.Package.Log;
 using MelvoZa.Region;
 using MelvoZa.Server.Core;
+using MelvoZa.Transport.ExternalAccess;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Primitives;
@@ -102,13 +103,13 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (string.IsNullOrEmpty(regionHash))
             {
                 LogManager.Info("regionHash参数为空");
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             string[] hkr = regionHash.Split("|");
             if (hkr.Length < 2)
             {
                 LogManager.Info($"regionHash不带|======" + regionHash);
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             string hashKey = hkr[0];
             string regionHas = hkr[1];
@@ -210,7 +211,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             {
                 if (oUploadData == null)
                 {
-                    throw new Exception(4304.ToString());
+                    throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
                 }
                 UploadData = oUploadData as RegionHashInfo;
             }
@@ -231,17 +232,17 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (UploadData == null)
             {
                 LogManager.Info($"UploadData is null");
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             if (!PostedFileBase.IsInStorageRoot(UploadData.StoragePath))
             {
-                throw new Exception(4304.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
             //多线程上传时，check传入的大小和第二步的大小不一致,两步都是当前Multithread
             if (UploadData.FileSize != Paramater.Length)
             {
                 LogManager.Info($"多线程上传时，check传入的大小和第二步的大小不一致,UploadData.FileSize:{UploadData.FileSize},Length:{Paramater.Length},VerID:{UploadData.FileVerId}");
-                throw new Exception(4307.ToString());
+                throw new Exception(((int)EDoc2ExternalAccessCode.FileSizeErrorOfCheckStep).ToString());
             }
 
             if (Paramater.Chunk > 0 && !IsResume)
@@ -631,7 +632,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 //如果是最后一块出错或者是0块出错，直接抛出异常，浏览器强制停止
                 if (chunk == 0 || chunk == monitor.Paramater.Chunks - 1)
                 {
-                    throw new Exception(4302.ToString());
+                    throw new Exception(((int)Error.UploaderFailed).ToString());
                 }
                 else//其他块出错,记录
                 {
