@@ -94,7 +94,7 @@ namespace MelvoZa.Transport.Downloader
                 // and returns without running later stages.
                 DiffCache.Add(ZipGuid, DiffFileStatusInfo = new DiffFileStatusInfo { Status = DiffFileStatus.GetSourceVer }, new ExpirationCacheDependency(TimeSpan.FromHours(CacheTime)));
                 var res = ExtUtils.Instance.EDoc2Api.GetFileStorageInfo(Token, SourceFileVerId, ExtUtils.CurrentRegion.RegionId, out EDoc2FileStorageInfo storage);
-                if (res != 0 && res != 0)
+                if (res != 0)
                 {
                     LogManager.Error("差异下载", "下载源文件失败，源存储信息不存在", $"sFileVerId:{SourceFileVerId},tFileVerId={FileVerId}");
                     DiffCache.Add(ZipGuid, DiffFileStatusInfo = new DiffFileStatusInfo { Status = DiffFileStatus.Error, Result = res }, new ExpirationCacheDependency(TimeSpan.FromHours(CacheTime)));
@@ -236,13 +236,11 @@ namespace MelvoZa.Transport.Downloader
             int result = 0;
             downLoadCheckResult = null;
 
-            var _regionHash = RegionHash;
-
             // On a primary region with an out-of-process cache, the check result is read directly
             // from the shared cache. Every other region asks the API for it.
             if (ExtUtils.CurrentRegion.RegionType == RegionTypes.Primary && ExtUtils.PrimaryServerConfig.CacheModule == CacheModule.OutofProc)
             {
-                var value = DownloadManager.DownloadInfoCache[_regionHash];
+                var value = DownloadManager.DownloadInfoCache[RegionHash];
                 if (value == null)
                 {
                     // A missing cache entry means the ticket was never issued or has expired.
@@ -252,16 +250,15 @@ namespace MelvoZa.Transport.Downloader
             }
             else
             {
-                var serverUrl = ExtUtils.Instance.EDoc2Api;
                 IDictionary<string, string> dict = new Dictionary<string, string>();
                 dict.Add("module", "RegionDocOperationApi");
                 dict.Add("fun", "GetDownloadCheckInfo");
-                dict.Add("regionHash", _regionHash);
+                dict.Add("regionHash", RegionHash);
                 // isDiff asks the API for the diff form of the check result, which carries
                 // SourceFileVerId.
                 dict.Add("isDiff", "true");
 
-                ApiResult b = serverUrl.Post(dict);
+                ApiResult b = ExtUtils.Instance.EDoc2Api.Post(dict);
 
                 // If the reply has no "result" key, this returns 0 while the out value stays null.
                 if (b.Dict.TryGetValue("result", out var resultObj))

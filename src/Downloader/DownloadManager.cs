@@ -371,8 +371,7 @@ namespace MelvoZa.Transport.Downloader
         public ZipStatus RestartDownloadTask(string taskId)
         {
             var cache = new EDoc2CacheManager(new CacheConfig { CacheName = "downloadTaskCache", EnableCSC = true, Appendonly = true });
-            DownloadInfo downloadInfo = null;
-            downloadInfo = cache[taskId] as DownloadInfo;
+            DownloadInfo downloadInfo = cache[taskId] as DownloadInfo;
             if (downloadInfo == null)
             {
                 throw new ArgumentException("downloadTaskCache 中找不到taskId：" + taskId + "的信息");
@@ -382,31 +381,19 @@ namespace MelvoZa.Transport.Downloader
             // infos are not handled and throw.
             if (downloadInfo is PublishDownloadInfo)
             {
-                downloader = new PublishDownloader(downloadInfo as PublishDownloadInfo)
-                {
-
-                };
+                downloader = new PublishDownloader(downloadInfo as PublishDownloadInfo);
             }
             else if (downloadInfo is AttachmentDownloadInfo)
             {
-                downloader = new AttachmentDownloader(downloadInfo as AttachmentDownloadInfo)
-                {
-
-                };
+                downloader = new AttachmentDownloader(downloadInfo as AttachmentDownloadInfo);
             }
             else if (downloadInfo is ShareDownloadInfo)
             {
-                downloader = new ShareDownloader(downloadInfo as ShareDownloadInfo)
-                {
-
-                };
+                downloader = new ShareDownloader(downloadInfo as ShareDownloadInfo);
             }
             else if (downloadInfo is GeneralDownloadInfo)
             {
-                downloader = new GeneralDownloader(downloadInfo as GeneralDownloadInfo)
-                {
-
-                };
+                downloader = new GeneralDownloader(downloadInfo as GeneralDownloadInfo);
             }
             else
             {

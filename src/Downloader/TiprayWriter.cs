@@ -61,14 +61,13 @@ namespace MelvoZa.Transport.Downloader
                     int blockLength = (int)Math.Min(lastByte + 1 - inputStream.Position, DownloaderConfig.GetPushBlockLength(inputStream.Length, start, end));
                     if (downloadDocInfo.isNeedEncryped)
                     {
-                        int length = blockLength;
-                        byte[] fileBuffer = new byte[length];
-                        byte[] encryptBuffer = new byte[length + HeaderSize];
+                        byte[] fileBuffer = new byte[blockLength];
+                        byte[] encryptBuffer = new byte[blockLength + HeaderSize];
                         // The absolute offset of the block is passed to the encryptor.
                         int tempreadLenth = (int)inputStream.Position;
-                        readLenth = inputStream.Read(fileBuffer, 0, length);
+                        readLenth = inputStream.Read(fileBuffer, 0, blockLength);
 
-                        var encryptResult = obj.Encrypt(encryptBuffer, length + HeaderSize, fileBuffer, readLenth, tempreadLenth, dfileId).Result;
+                        var encryptResult = obj.Encrypt(encryptBuffer, blockLength + HeaderSize, fileBuffer, readLenth, tempreadLenth, dfileId).Result;
                         if (encryptResult.code == Package.Server.Const.SUCCESS)
                         {
                             // The encryptor reports how many bytes it produced, and only those are
@@ -87,7 +86,6 @@ namespace MelvoZa.Transport.Downloader
                     }
                     else
                     {
-                        long position = inputStream.Position;
                         byte[] mFileBuffer = new byte[blockLength];
                         readLenth = inputStream.Read(mFileBuffer, 0, blockLength);
                         outputStream.Write(mFileBuffer, 0, readLenth);

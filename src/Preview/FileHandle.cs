@@ -136,8 +136,7 @@ namespace MelvoZa.Transport.Preview
             {
                 try
                 {
-                    string uEncode = Request.Query["encode"];
-                    return uEncode;
+                    return Request.Query["encode"];
                 }
                 catch (Exception ext)
                 {
@@ -322,9 +321,7 @@ namespace MelvoZa.Transport.Preview
                 }
                 else if (FileId > 0 && EDoc2File != null)
                 {
-                    IEDoc2FileVer fileVer = new IEDoc2FileVer();
-                    bool isEnc = false;
-                    isEnc = (ExtUtils.Instance.EDoc2Api.CalculatePermission(Token, FileId) & 262144) > 0;
+                    bool isEnc = (ExtUtils.Instance.EDoc2Api.CalculatePermission(Token, FileId) & 262144) > 0;
                     var filevers = ExtUtils.Instance.EDoc2Api.GetAllFileVersion(Token, FileId);
                     if (filevers.Count == 1)
                     {

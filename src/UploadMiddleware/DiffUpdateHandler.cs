@@ -68,7 +68,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             try
             {
                 var uploadDataJson = Cryptography.DecodingFromBase64(this.RegionHash);
-                this.UploadData = JsonConvert.DeserializeObject<RegionHashInfo>(uploadDataJson.ToString());  
+                this.UploadData = JsonConvert.DeserializeObject<RegionHashInfo>(uploadDataJson);  
             }
             catch (Exception e)
             {
@@ -135,8 +135,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 if (!chunkMd5.ToLower().Equals(chunkInputStreamMd5.ToLower()))
                 {
                     LogManager.Info($"差异文件的md5验证不一致,paramChunkMd5={chunkMd5},serverChumkMd5={chunkInputStreamMd5},verId:{UploadData.FileVerId},BlockSize={BlockSize},ReceivedChunkLength={inputStream.Length}");
-                    var errorCode404_1333 = (int)EDoc2ExternalAccessCode.Hash404_1333;
-                    throw new Exception(errorCode404_1333.ToString());
+                    throw new Exception(((int)EDoc2ExternalAccessCode.Hash404_1333).ToString());
                 }
             }
             inputStream.Position = 0;
@@ -149,7 +148,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             _tempFiles = new[] { targetFile, sourceTempfile };
             if (File.Exists(targetFile)) File.Delete(targetFile);
 
-            using (var stream = fileAgent.OpenWriteLocalFile($"{targetFile}"))
+            using (var stream = fileAgent.OpenWriteLocalFile(targetFile))
             {
                 inputStream.CopyTo(stream);
             }
@@ -173,7 +172,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (File.Exists(sourceTempfile)) File.Delete(sourceTempfile);
 
             var input = new FAInput(fileStorageInfo, SourceFileVer, fileStorageRuleResult);
-            using (var writeStorageFileStream = fileAgent.OpenWriteLocalFile($"{sourceTempfile}"))
+            using (var writeStorageFileStream = fileAgent.OpenWriteLocalFile(sourceTempfile))
             {
                 var ret = await fileAgent.DownloadFileAsync(this.UploadToken, ExtUtils.CurrentRegion.RegionId, input, writeStorageFileStream);
                 if (ret.IsSuccess)

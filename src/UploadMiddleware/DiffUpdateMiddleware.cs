@@ -31,7 +31,6 @@ namespace MelvoZa.Transport.UploadMiddleware
             context.Response.Headers.Add("Access-Control-Allow-Methods", new StringValues("POST, GET, OPTIONS"));
             context.Response.Headers.Add("Access-Control-Allow-Headers", new StringValues("content-type"));
             context.Response.Headers.Add("Access-Control-Max-Age", new StringValues("30"));
-            Guid.NewGuid().ToString();
 
             if (!MultipartRequestHelper.IsMultipartContentType(context.Request.ContentType))
             {

@@ -92,7 +92,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                             var read = 0;
                             const int bufferSize = 5242880; //5MB
                             var buffer = new byte[bufferSize];
-                            while ((read = await section.Body.ReadAsync(buffer, 0, (int) bufferSize)) > 0)
+                            while ((read = await section.Body.ReadAsync(buffer, 0, bufferSize)) > 0)
                             {
                                 await inputStream.WriteAsync(buffer, 0, read);
                             }

@@ -114,7 +114,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 try
                 {
                     var strJson = Cryptography.DecodingFromBase64(RegionHash);
-                    UploadData = JsonConvert.DeserializeObject<RegionHashInfo>(strJson.ToString());
+                    UploadData = JsonConvert.DeserializeObject<RegionHashInfo>(strJson);
                     UploadingCache.Add(RegionHashKey, UploadData, new ExpirationCacheDependency(DateTime.Now.AddDays(3)));
                 }
                 catch (Exception e)
@@ -145,9 +145,6 @@ namespace MelvoZa.Transport.UploadMiddleware
 
         private async Task<Stream> CreateOutputStream()
         {
-            var currentRegion = ExtUtils.CurrentRegion;//当前区域信息
-            var primaryregin = ExtUtils.PrimaryUrl;//主库服务地址
-
             var fileAgent = ExtUtils.CreateFileAgent();
             RealFileInfo realFileInfo = null;
 
@@ -206,7 +203,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                         if (fileStroageInfo.StoragePlatform == StoragePlatform.FS ||
                             (fileStroageInfo.StoragePlatform != StoragePlatform.FS && ChunkSize >= 5242880L))
                         {
-                            double realchunk = (double)realFileInfo.FileSize / (double)ChunkSize;
+                            double realchunk = (double)realFileInfo.FileSize / ChunkSize;
                             LogManager.Info($"PostFile.CreateOutputStream --> 文件已存入的总块数和传入的块数不匹配,fileId={fileId},verId={UploadData.FileVerId},realSize={realFileInfo.FileSize},realChunk={realchunk},ChunkSize:{ChunkSize},第{Chunk}块,storagePath:{fileStroageInfo.StoragePath},storagePlatform:{fileStroageInfo.StoragePlatform},fileName:{FileName}");
                             throw new Exception(4309.ToString());
                         }
@@ -260,7 +257,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             if (UploadData.StoragePlatform == StoragePlatform.LOCAL
                 || UploadData.StoragePlatform == StoragePlatform.NAS
                 || UploadData.StoragePlatform == StoragePlatform.NAS_IMAGE
-                || (int)UploadData.StoragePlatform == (int)(StoragePlatform.LOCAL_IMAGE))
+                || UploadData.StoragePlatform == StoragePlatform.LOCAL_IMAGE)
             {
                 string fileAbsolutePath = (targetStream as EDoc2Stream).FileAbsolutePath;
                 if (!string.IsNullOrEmpty(fileAbsolutePath))

@@ -26,18 +26,10 @@ namespace MelvoZa.Transport.UploadMiddleware
         public async Task Invoke(HttpContext context)
         {
             DateTime dtMethodAdd = DateTime.Now;
-            var currentHost = context.Request.Host;
-            if (context.Request.Host.HasValue)
-            {
-                currentHost = context.Request.Host;
-                var hostUrl = currentHost.Host + ":" + currentHost.Port;
-            }
             context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
             context.Response.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
             context.Response.Headers.Add("Access-Control-Allow-Headers", "content-type");
             context.Response.Headers.Add("Access-Control-Max-Age", "30");
-            Guid g = Guid.NewGuid();
-            string guid = g.ToString();
 
             if (!MultipartRequestHelper.IsMultipartContentType(context.Request.ContentType))
             {
@@ -149,8 +141,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                                             if (!postedFile.ChunkMd5.ToLower().Equals(sChunkRecvMd5.ToLower()))
                                             {
                                                 LogManager.Info($"块md5验证不一致,paramChunkMd5={postedFile.ChunkMd5},serverChumkMd5={sChunkRecvMd5},verId:{postedFile.UploadData.FileVerId},BlockSize={postedFile.BlockSize},ReceivedChunkLength={tempStream.Length}");
-                                                int iTemp = (int)MelvoZa.Common.Error.UploadFilePackageIsNotMatch;
-                                                throw new Exception(iTemp.ToString());
+                                                throw new Exception(((int)MelvoZa.Common.Error.UploadFilePackageIsNotMatch).ToString());
                                             }
                                             tempStream.Position = 0;
                                         }
@@ -428,7 +419,6 @@ namespace MelvoZa.Transport.UploadMiddleware
         private void UpdateProgressBySecondPass(PostedFile postedFile, UploadProgress uploadProgress)
         {
             uploadProgress = uploadProgress.Fetch();
-            var tag = uploadProgress.Tag;
             postedFile.IsSecondPass = true;
             postedFile.Close();
             uploadProgress.Percent = 100;

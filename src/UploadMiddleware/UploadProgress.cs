@@ -39,7 +39,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 Message,
                 Percent,
                 ErrorCode,
-                Tag = Tag
+                Tag
             });
         }
 

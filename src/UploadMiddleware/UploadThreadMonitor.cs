@@ -134,7 +134,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             {
                 chunkSize = long.Parse((string)formAccumulator.GetResults()["chunkSize"]);
             }
-            int chunks = chunkSize > 0 ? (int)Math.Ceiling((decimal)pSize / (decimal)chunkSize) : 1;
+            int chunks = chunkSize > 0 ? (int)Math.Ceiling((decimal)pSize / chunkSize) : 1;
 
             //块位移大小
             long blockSize = 0;
@@ -154,7 +154,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             }
 
             UploadProgress = uploadProgress.Fetch();
-            UploadProgress.Tag = $"false";
+            UploadProgress.Tag = "false";
             UploadProgress.Push();
             UploadMiddlewareParamater pt = new UploadMiddlewareParamater()
             {
@@ -186,7 +186,6 @@ namespace MelvoZa.Transport.UploadMiddleware
 
                     HotCache.Add(this.HotKey, "true", new CacheDependency.ExpirationCacheDependency(DateTime.Now.AddMinutes(20)));
                     UploadProgress = UploadProgress.Fetch();
-                    var tg = this.UploadProgress.Tag;
                     this.UploadProgress.Percent = 100;
                     this.UploadProgress.Status = UploadStatus.End;
                     //tdupload毫秒级的上传，完成时间快于OnCompleted事件处理，所以强制将Tag置为true
@@ -220,7 +219,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 try
                 {
                     string t = Cryptography.DecodingFromBase64(Paramater.RegionHash);
-                    UploadData = JsonConvert.DeserializeObject<RegionHashInfo>(t.ToString());
+                    UploadData = JsonConvert.DeserializeObject<RegionHashInfo>(t);
                     UploadingCache.Add(Paramater.RegionHashKey, UploadData, new CacheDependency.ExpirationCacheDependency(DateTime.Now.AddDays(3)));
                 }
                 catch (Exception ex)
@@ -268,8 +267,6 @@ namespace MelvoZa.Transport.UploadMiddleware
         /// <returns></returns>
         private async Task<Stream> OutputStream()
         {
-            var currRegion = ExtUtils.CurrentRegion;
-            string exeUrl = ExtUtils.PrimaryUrl;
             //生成访问该项目文件的一些参数
             FAInput fAInput = null;
             IFileAgent fa = ExtUtils.CreateFileAgent();
@@ -313,8 +310,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             };
             #endregion
 
-            EDoc2Stream egStreamOfWrite = await fa.OpenMultiThreadWriteAsync(fAInput);
-            return egStreamOfWrite;
+            return await fa.OpenMultiThreadWriteAsync(fAInput);
         }
 
         internal void RemoveCache(bool rmUploadingCache = true, bool rmMultiThreadCache = true, bool rmHotCache = true, bool rmErrorCache = true, bool rmChunkIndex = true)
@@ -361,7 +357,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                     return result;
                 }
 
-                string cookie = Code_Expand.HttpContext.Current.Request.Cookies[$"token"];
+                string cookie = Code_Expand.HttpContext.Current.Request.Cookies["token"];
 
                 if (!string.IsNullOrEmpty(cookie))
                 {
@@ -406,17 +402,17 @@ namespace MelvoZa.Transport.UploadMiddleware
             var result = MelvoZa.Common.HttpRequest.ApiRequest.Post(ExtUtils.PrimaryUrl, ControllerName, args);
             int resultCode = 0;
             string resultMsg = string.Empty;
-            if ((result.Dict as Dictionary<string, object>) == null)
+            if (result.Dict == null)
             {
                 string raw = result.RawData ?? "";
                 LogManager.Error("PostedFileMethod.Close", "primaryRegionUrl:" + ExtUtils.PrimaryUrl + " -- result.RawData: " + raw);
                 throw new Exception(raw);
             }
-            if ((result.Dict as Dictionary<string, object>).TryGetValue("result", out var rs))
+            if (result.Dict.TryGetValue("result", out var rs))
             {
                 resultCode = int.Parse(rs.ToString());
             }
-            if ((result.Dict as Dictionary<string, object>).TryGetValue("msg", out var ms))
+            if (result.Dict.TryGetValue("msg", out var ms))
             {
                 resultMsg = ms.ToString();
             }
@@ -429,8 +425,7 @@ namespace MelvoZa.Transport.UploadMiddleware
 
             if (data.Value.code != 0)
             {
-                (int code, string msg) = data.Value;
-                throw new Exception(code.ToString());
+                throw new Exception(data.Value.code.ToString());
             }
 
             if (clearCache)
@@ -455,7 +450,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             args.Add("fileMd5", md5); //文件md5
             args.Add("abort", "true"); //是否中断调用
             var result = MelvoZa.Common.HttpRequest.ApiRequest.Post(ExtUtils.PrimaryUrl, ControllerName, args);
-            if ((result.Dict as Dictionary<string, object>)?.TryGetValue("isSecondPass", out var issp) == true)
+            if (result.Dict?.TryGetValue("isSecondPass", out var issp) == true)
             {
                 IsHot = Convert.ToBoolean(issp);
             }
@@ -516,11 +511,10 @@ namespace MelvoZa.Transport.UploadMiddleware
             else if (this.Paramater.Chunk == 0)//如果是0块，要写进板块，即使板块出错，以免早于其它块写入
             {
                 await this.PutChunk(this);
-                string influenceFileAbsolutePath = this.FileAbsolutePath;
                 //赋值实际写入的路径
-                if (!string.IsNullOrEmpty(influenceFileAbsolutePath))
+                if (!string.IsNullOrEmpty(this.FileAbsolutePath))
                 {
-                    this.UploadData.StoragePath = influenceFileAbsolutePath;
+                    this.UploadData.StoragePath = this.FileAbsolutePath;
                     UploadingCache.Add(Paramater.RegionHashKey, UploadData, new CacheDependency.ExpirationCacheDependency(DateTime.Now.AddDays(3)));
                 }
             }
@@ -569,7 +563,6 @@ namespace MelvoZa.Transport.UploadMiddleware
                     this.Close(true);
 
                     this.UploadProgress = UploadProgress.Fetch();
-                    var tg = UploadProgress.Tag;
                     this.UploadProgress.Percent = 100;
                     this.UploadProgress.Status = UploadStatus.End;
                     this.UploadProgress.Push();
@@ -657,7 +650,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"AddServerReceivedChunkIndex:" + ex.ToString());
+                Console.WriteLine("AddServerReceivedChunkIndex:" + ex.ToString());
             }
         }
 
