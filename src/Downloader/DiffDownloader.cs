@@ -258,15 +258,15 @@ namespace MelvoZa.Transport.Downloader
                 // SourceFileVerId.
                 dict.Add("isDiff", "true");
 
-                ApiResult b = ExtUtils.Instance.EDoc2Api.Post(dict);
+                ApiResult postdata = ExtUtils.Instance.EDoc2Api.Post(dict);
 
                 // If the reply has no "result" key, this returns 0 while the out value stays null.
-                if (b.Dict.TryGetValue("result", out var resultObj))
+                if (postdata.Dict.TryGetValue("result", out var resultObj))
                 {
                     result = int.Parse(resultObj.ToString());
                     // Data is read only when the result is 0. Any other result code is passed back
                     // with a null check result.
-                    if (result == 0 && b.Dict.TryGetValue("data", out var dataObj))
+                    if (result == 0 && postdata.Dict.TryGetValue("data", out var dataObj))
                     {
                         downLoadCheckResult = JsonConvert.DeserializeObject<DiffDownLoadCheckResult>(dataObj.ToString());
                     }

@@ -157,12 +157,12 @@ namespace MelvoZa.Transport.Downloader
                     // cache. Everywhere else the entry is fetched from the main server.
                     if (ExtUtils.CurrentRegion.RegionType == Region.RegionTypes.Normal && ExtUtils.PrimaryServerConfig.CacheModule == Server.Core.Model.CacheModule.MemoryCache)
                     {
-                        var result2 = DownloadInfoCache[regionHash];
-                        if (result2 == null)
+                        var cachedResult = DownloadInfoCache[regionHash];
+                        if (cachedResult == null)
                         {
                             return (int)Result.DownloadRegionHashNull;
                         }
-                        downLoadCheckResult = result2 as DownLoadCheckResult;
+                        downLoadCheckResult = cachedResult as DownLoadCheckResult;
                         if (downLoadCheckResult != null)
                         {
                             ExpirationCacheDependency cacheDependency = null;

@@ -25,12 +25,12 @@ namespace MelvoZa.Transport.Downloader
             SetStreamRange(inputStream, outputStream, fileName, contentType, out start, out end);
             // IsSecFile reads from the stream, so the start position is saved and restored
             // afterwards.
-            long start2 = inputStream.Position;
-            var obj = encryptedEngine.CreateInstance();
+            long originPos = inputStream.Position;
+            var encryInstance = encryptedEngine.CreateInstance();
 
             if (downloadDocInfo.isNeedEncryped)
             {
-                var tipResult = obj.IsSecFile(inputStream).Result;
+                var tipResult = encryInstance.IsSecFile(inputStream).Result;
                 if (tipResult.code == Package.Server.Const.SUCCESS && bool.Parse(tipResult.data.ToString()))
                 {
                     // The file handle is carried in message. A negative handle means the check
@@ -38,13 +38,13 @@ namespace MelvoZa.Transport.Downloader
                     dfileId = Convert.ToInt32(tipResult.message);
                     if (dfileId < 0)
                     {
-                        obj.Release(dfileId);
+                        encryInstance.Release(dfileId);
                         LogManager.Info($"Tipray_Api_C_DllCeBuf:{dfileId}");
                         return false;
                     }
                 }
             }
-            inputStream.Position = start2;
+            inputStream.Position = originPos;
             int readLenth = 0;
             if (Downloader.ZipStatus != null)
             {
@@ -64,23 +64,23 @@ namespace MelvoZa.Transport.Downloader
                         byte[] fileBuffer = new byte[blockLength];
                         byte[] encryptBuffer = new byte[blockLength + HeaderSize];
                         // The absolute offset of the block is passed to the encryptor.
-                        int tempreadLenth = (int)inputStream.Position;
+                        int readPosition = (int)inputStream.Position;
                         readLenth = inputStream.Read(fileBuffer, 0, blockLength);
 
-                        var encryptResult = obj.Encrypt(encryptBuffer, blockLength + HeaderSize, fileBuffer, readLenth, tempreadLenth, dfileId).Result;
+                        var encryptResult = encryInstance.Encrypt(encryptBuffer, blockLength + HeaderSize, fileBuffer, readLenth, readPosition, dfileId).Result;
                         if (encryptResult.code == Package.Server.Const.SUCCESS)
                         {
                             // The encryptor reports how many bytes it produced, and only those are
                             // written; the header that comes with the first block is cut to the
                             // range's HeaderStart and HeaderEnd.
-                            int headerSkip = tempreadLenth == 0 ? HeaderStart : 0;
+                            int headerSkip = readPosition == 0 ? HeaderStart : 0;
                             int produced = end < 0 ? HeaderEnd : Convert.ToInt32(encryptResult.message);
                             outputStream.Write(encryptBuffer, headerSkip, produced - headerSkip);
                         }
                         else
                         {
                             LogManager.Error("WriteData", "BufferHandler>>>>>response.code:" + encryptResult.code, null);
-                            obj.Release(dfileId);
+                            encryInstance.Release(dfileId);
                             return false;
                         }
                     }
@@ -111,7 +111,7 @@ namespace MelvoZa.Transport.Downloader
             // failed release is only logged.
             if (downloadDocInfo.isNeedEncryped)
             {
-                var result = obj.Release(dfileId);
+                var result = encryInstance.Release(dfileId);
                 if (result.Result.code != Package.Server.Const.SUCCESS)
                 {
                     LogManager.Error("WriteData", "Release>>>>>response.code:" + result.Result.code, null);

@@ -192,9 +192,9 @@ namespace MelvoZa.Transport.UploadMiddleware
                     throw new Exception(601.ToString());
                 }
                 FAInput faInput = new FAInput(fileStroageInfo, document, ruleStorageResult);
-                FileAgentResult FileAgentResult = await fileAgent.GetRealFileInfoAsync(faInput);
+                FileAgentResult fileAgentResult = await fileAgent.GetRealFileInfoAsync(faInput);
                 //小于文件大小，继续续传
-                realFileInfo = FileAgentResult.RealFileInfo;
+                realFileInfo = fileAgentResult.RealFileInfo;
                 if (realFileInfo != null) {
                     Offset = (int)(realFileInfo.FileSize - (ChunkSize * Chunk));
 

@@ -118,7 +118,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                                 using (var contentStream = targetStream)
                                 {
                                     // File upload
-                                    int pllTemp = 0;
+                                    int read = 0;
                                     int iOneBufferSize = 5 * 1024 * 1024;
                                     byte[] b = new byte[iOneBufferSize];
                                     if (formAccumulator.GetResults().ContainsKey("chunks"))
@@ -126,12 +126,12 @@ namespace MelvoZa.Transport.UploadMiddleware
                                         DateTime dtTemp = DateTime.Now;
                                         while (true)
                                         {
-                                            if ((pllTemp = await section.Body.ReadAsync(b, 0, iOneBufferSize)) <= 0)
+                                            if ((read = await section.Body.ReadAsync(b, 0, iOneBufferSize)) <= 0)
                                             {
                                                 LogManager.Info($"{postedFile?.FileName ?? ""} 单，body.read,网络流读取耗时:{(DateTime.Now - dtTemp).TotalMilliseconds},length={tempStream.Length},start:{dtTemp.ToString("yyyy-MM-dd HH:mm:ss.ffff")},end:{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffff")}");
                                                 break;
                                             }
-                                            await tempStream.WriteAsync(b, 0, pllTemp);
+                                            await tempStream.WriteAsync(b, 0, read);
                                         }
 
                                         tempStream.Position = 0;
@@ -217,9 +217,9 @@ namespace MelvoZa.Transport.UploadMiddleware
                                     }
                                     else
                                     {
-                                        while ((pllTemp = await section.Body.ReadAsync(b, 0, iOneBufferSize)) > 0)
+                                        while ((read = await section.Body.ReadAsync(b, 0, iOneBufferSize)) > 0)
                                         {
-                                            await tempStream.WriteAsync(b, 0, pllTemp);
+                                            await tempStream.WriteAsync(b, 0, read);
                                             uploadProgress = uploadProgress.Fetch();
                                             if (context.Request.ContentLength.HasValue)
                                             {
@@ -242,12 +242,12 @@ namespace MelvoZa.Transport.UploadMiddleware
                                             iOneBufferSize = (int)Math.Min(postedFile.BlockSize - tempStream.Position,
                                                 10 * 1024 * 1024);
                                             b = new byte[iOneBufferSize];
-                                            pllTemp = await tempStream.ReadAsync(b, 0, iOneBufferSize);
-                                            if (pllTemp <= 0)
+                                            read = await tempStream.ReadAsync(b, 0, iOneBufferSize);
+                                            if (read <= 0)
                                             {
                                                 break;
                                             }
-                                            await targetStream.WriteAsync(b, 0, pllTemp);
+                                            await targetStream.WriteAsync(b, 0, read);
 
                                             if (stopwatch.ElapsedMilliseconds >= 200 ||
                                                 tempStream.Position == postedFile.BlockSize)
@@ -377,9 +377,9 @@ namespace MelvoZa.Transport.UploadMiddleware
                     uploadProgress = uploadProgress.Fetch();
                     uploadProgress.Status = UploadStatus.Error;
 
-                    var (item1, item2) = TranslateCreateFileErrorCode(errMsg, postedFile);
-                    uploadProgress.Message = item2;
-                    uploadProgress.ErrorCode = item1;
+                    var (errorCode, errorMessage) = TranslateCreateFileErrorCode(errMsg, postedFile);
+                    uploadProgress.Message = errorMessage;
+                    uploadProgress.ErrorCode = errorCode;
                     uploadProgress.Push();
                 }
 

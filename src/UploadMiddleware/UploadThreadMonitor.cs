@@ -105,14 +105,14 @@ namespace MelvoZa.Transport.UploadMiddleware
                 LogManager.Info("regionHash参数为空");
                 throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
-            string[] hkr = regionHash.Split("|");
-            if (hkr.Length < 2)
+            string[] regionHashs = regionHash.Split("|");
+            if (regionHashs.Length < 2)
             {
                 LogManager.Info($"regionHash不带|======" + regionHash);
                 throw new Exception(((int)EDoc2ExternalAccessCode.ParamRegionHashInvalid).ToString());
             }
-            string hashKey = hkr[0];
-            string regionHas = hkr[1];
+            string hashKey = regionHashs[0];
+            string hashValue = regionHashs[1];
 
             long pSize = PageHelper.GetStringValue(formAccumulator.GetResults()["size"].ToString(), 0);
 
@@ -166,12 +166,12 @@ namespace MelvoZa.Transport.UploadMiddleware
                 BlockSize = blockSize,
                 FileMd5 = fileMd5,
                 Hash = regionHash,
-                RegionHash = regionHas,
+                RegionHash = hashValue,
                 RegionHashKey = hashKey,
                 UndoOfError = undoOfError
             };
             Paramater = pt;
-            Verity();
+            Verify();
 
 
 
@@ -201,7 +201,7 @@ namespace MelvoZa.Transport.UploadMiddleware
         /// <summary>
         /// 验证
         /// </summary>
-        private void Verity()
+        private void Verify()
         {
             var oUploadData = UploadingCache[Paramater.RegionHashKey];
             IsResume = oUploadData != null;
@@ -294,7 +294,7 @@ namespace MelvoZa.Transport.UploadMiddleware
             edfsInfo.StorageId = UploadData.StorageId;
             edfsInfo.RegionId = ruleResult.RegionId;
             string fExtName = System.IO.Path.GetExtension(Paramater.FileName);
-            Document.IEDoc2FileVer iFileV0 = new Document.IEDoc2FileVer()
+            Document.IEDoc2FileVer document = new Document.IEDoc2FileVer()
             {
                 File_Id = UploadData.FileId,
                 File_Size = UploadData.FileSize,
@@ -304,7 +304,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                 File_VerExtName = fExtName
             };
 
-            fAInput = new FileAgent.FAWriteFileInput(edfsInfo, iFileV0, ruleResult)
+            fAInput = new FileAgent.FAWriteFileInput(edfsInfo, document, ruleResult)
             {
                 FileId = UploadData.FileId
             };
@@ -440,7 +440,7 @@ namespace MelvoZa.Transport.UploadMiddleware
         internal bool CheckSecondPass()
         {
             string md5 = this.Paramater.FileMd5;
-            bool IsHot = false;
+            bool isHot = false;
             string regionHash = Paramater.Hash;
 
             IDictionary<string, string> args = new Dictionary<string, string>();
@@ -452,9 +452,9 @@ namespace MelvoZa.Transport.UploadMiddleware
             var result = MelvoZa.Common.HttpRequest.ApiRequest.Post(ExtUtils.PrimaryUrl, ControllerName, args);
             if (result.Dict?.TryGetValue("isSecondPass", out var issp) == true)
             {
-                IsHot = Convert.ToBoolean(issp);
+                isHot = Convert.ToBoolean(issp);
             }
-            return IsHot;
+            return isHot;
         }
 
         #endregion
@@ -532,8 +532,8 @@ namespace MelvoZa.Transport.UploadMiddleware
                 {
                     //等着前面几块写入完成
                     int counter = 0;
-                    long aregiSec = ServerReceivedChunkIndexCache.ZCard(rgKey);
-                    while (noError && aregiSec < Paramater.Chunks - 1)
+                    long receivedChunks = ServerReceivedChunkIndexCache.ZCard(rgKey);
+                    while (noError && receivedChunks < Paramater.Chunks - 1)
                     {
                         Thread.Sleep(300 * 2);
                         noError = this.TranError();
@@ -542,8 +542,8 @@ namespace MelvoZa.Transport.UploadMiddleware
                             LogManager.Info("多线程上传,前面的块有报错", $"fileId={UploadData.FileId},verId={UploadData.FileVerId},当前块：{Paramater.Chunk},filename={Paramater.FileName},regionHash={Paramater.RegionHash}");
                             throw new Exception(4315.ToString());
                         }
-                        long bregSec = ServerReceivedChunkIndexCache.ZCard(rgKey);
-                        if (aregiSec == bregSec)
+                        long nowReceivedChunks = ServerReceivedChunkIndexCache.ZCard(rgKey);
+                        if (receivedChunks == nowReceivedChunks)
                         {
                             counter++;
                             if (counter >= 100)
@@ -555,7 +555,7 @@ namespace MelvoZa.Transport.UploadMiddleware
                         else
                         {
                             counter = 0;
-                            aregiSec = bregSec;
+                            receivedChunks = nowReceivedChunks;
                         }
                     }
 
